@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ThreatDetectionComputer.Research;
 
 namespace ThreatDetectionComputer.PhotoPrototype
 {
@@ -972,7 +971,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 {
                 using (PhotoSnapshotStageTrace.Measure("Cleanup.ReturnSceneProxiesAndMaterials"))
                 if (session != null) session.Dispose();
-                if (cameraObject != null && PhotoCaptureIsolation.CleanupMode != PhotoNativeCleanupMode.Synchronous)
+                if (cameraObject != null && PhotoCaptureIsolation.CleanupMode != PhotoNativeCleanupMode.Immediate)
                 {
                     // DelayCameraPassAndTarget also holds the render target. Other non-synchronous
                     // modes hold only the camera object and pass, and the target is released right
@@ -2215,7 +2214,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 if (session != null) session.Dispose();
                 // This follows the same cleanup-queue hand-off as TryCapture. Items taken by the
                 // queue are set to null so they are not released twice.
-                if (cameraObject != null && PhotoCaptureIsolation.CleanupMode != PhotoNativeCleanupMode.Synchronous)
+                if (cameraObject != null && PhotoCaptureIsolation.CleanupMode != PhotoNativeCleanupMode.Immediate)
                 {
                     bool heldTarget = PhotoCaptureIsolation.CleanupMode == PhotoNativeCleanupMode.DelayCameraPassAndTarget;
                     var cleanupTarget = heldTarget ? target : null;

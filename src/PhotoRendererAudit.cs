@@ -180,7 +180,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     EnemyAI parentEnemy = src.GetComponentInParent<EnemyAI>();
                     // Classification is done relative to the camera's look-at point, not the
                     // target origin.
-                    PhotoSurfaceClass cls = PhotoSurfaceClassifier.Classify(src, plan.LookAt);
+                    PhotoSurfaceKind cls = PhotoSurfaceClassifier.Classify(src, plan.LookAt);
                     sb.AppendLine(
                         "WORLD " + shown + " distanceToTarget=" + dist.ToString("F3")
                         + " class=" + cls + " name=" + name

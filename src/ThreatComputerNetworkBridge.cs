@@ -530,7 +530,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             if (!TryRead(ref reader, out byte[] bytes) || !ThreatComputerNetworkCodec.TryReadPhotoBegin(bytes, out ThreatComputerNetworkCodec.PhotoBegin begin) || begin.SessionEpoch != _epoch || !IsRelevantClientId(begin.PhotoId)) return;
             // The expected length comes from whichever STATE slot holds this id, falling back to
             // displayed. A new BEGIN replaces any receive in progress.
-            uint expectedLength = begin.PhotoId == _clientState.PendingId ? _clientState.PendingBytes : begin.PhotoId == _clientState.PrintingId ? _clientState.PrintingBytes : _clientState.DisplayedBytes;
+            int expectedLength = begin.PhotoId == _clientState.PendingId ? _clientState.PendingBytes : begin.PhotoId == _clientState.PrintingId ? _clientState.PrintingBytes : _clientState.DisplayedBytes;
             if (expectedLength != begin.Length) return;
             Receiving = new ReceivePhoto { Header = begin, Bytes = new byte[begin.Length], Received = new bool[begin.ChunkCount], Count = 0, StartedAt = Time.realtimeSinceStartup };
             _log?.LogInfo("[i39 Net] Receiving PNG photo=" + begin.PhotoId + " length=" + begin.Length + " chunks=" + begin.ChunkCount + ".");

@@ -15,6 +15,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         internal const ushort Protocol = 4;
         internal const ushort Build = 69;
         internal const uint Capabilities = 0x1F;
+        internal enum DisplayState : byte { Standby = 0, Pending = 1, Printing = 2, Displayed = 3 }
         internal const int MaximumMessageBytes = 2048;
         internal const int MaximumPhotoBytes = 512 * 1024;
         /// <summary>

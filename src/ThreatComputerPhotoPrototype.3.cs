@@ -583,5 +583,37 @@ namespace ThreatDetectionComputer.PhotoPrototype
             try { ThreatComputerShipFurniture.BeforeVanillaSpawn(__instance, __0); }
             catch (Exception error) { UnityEngine.Debug.LogWarning("[FurnitureStore] Spawn ID preparation failed: " + error); }
         }
+
+        [HarmonyPostfix]
+        private static void Postfix(StartOfRound __instance, int __0)
+        {
+            try { ThreatComputerShipFurniture.AfterVanillaSpawn(__instance, __0); }
+            catch (Exception error) { UnityEngine.Debug.LogWarning("[FurnitureStore] Spawn completion report failed: " + error); }
+        }
+    }
+
+    [HarmonyPatch(typeof(AutoParentToShip), "Awake")]
+    internal static class ThreatComputerSpawnedClonePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(AutoParentToShip __instance)
+        {
+            try { ThreatComputerShipFurniture.PrepareSpawnedClone(__instance); }
+            catch (Exception error) { UnityEngine.Debug.LogWarning("[FurnitureStore] Spawned clone preparation failed: " + error); }
+        }
+    }
+
+    [HarmonyPatch(typeof(ShipBuildModeManager), "PlayPlaceObjectSFX")]
+    internal static class ThreatComputerPlacementSoundPatch
+    {
+        /// <summary>
+        /// Returning false skips the game's own placement sound for this console only.
+        /// </summary>
+        [HarmonyPrefix]
+        private static bool Prefix(PlaceableShipObject __0)
+        {
+            try { return ThreatComputerShipFurniture.PrepareNativePlacementSound(__0); }
+            catch (Exception error) { UnityEngine.Debug.LogWarning("[FurnitureStore] Placement sound preparation failed: " + error); return true; }
+        }
     }
 }

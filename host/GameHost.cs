@@ -1,0 +1,184 @@
+// The start: lays out a BepInEx folder, loads the plugins the way BepInEx does, builds the game world, runs
+// frames at a fixed step and carries out the typed commands listed in the README.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using BepInEx;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace ThreatComputerHost
+{
+    public sealed class GameHost
+    {
+        public const float FrameSeconds = 1f / 30f;
+        public const string PluginAssembly = "ThreatDetectionComputer.PhotoPrototype";
+        public string Root { get; }
+        public string BepInExRoot => Path.Combine(Root, "BepInEx");
+        public string ConfigPath => Path.Combine(BepInExRoot, "config", PluginAssembly + ".cfg");
+        public string LogPath => Path.Combine(BepInExRoot, "LogOutput.log");
+        public Assembly Plugin { get; private set; }
+        internal World World { get; private set; }
+        private readonly int _hostPort, _joinPort;
+        private readonly Stopwatch _clock = new Stopwatch();
+        private double _nextFrameAt;
+
+        public GameHost(string root, int hostPort = 0, int joinPort = 0)
+        {
+            Root = Path.GetFullPath(root);
+            _hostPort = hostPort; _joinPort = joinPort;
+        }
+
+        public void Start()
+        {
+            string pluginDir = Path.Combine(BepInExRoot, "plugins", PluginAssembly);
+            Directory.CreateDirectory(Path.Combine(BepInExRoot, "config"));
+            CopyTree(Path.Combine(AppContext.BaseDirectory, "plugin"), pluginDir);
+            // BepInEx starts a fresh log on every start.
+            File.Delete(LogPath);
+            Paths.SetRoot(BepInExRoot);
+            BepInEx.Logging.Logger.SetLogFile(LogPath);
+            World.DefineLayers();
+
+            GameObject network = new GameObject("NetworkManager");
+            network.AddComponent<NetworkManager>();
+            // BepInEx puts every plugin on one hidden manager object, dependencies first.
+            Plugin = Assembly.LoadFrom(Path.Combine(pluginDir, PluginAssembly + ".dll"));
+            GameObject manager = new GameObject("BepInEx_Manager") { hideFlags = HideFlags.HideAndDontSave };
+            foreach (Type plugin in new[] { typeof(LethalLib.Modules.Plugin) }.Concat(Plugin.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract)))
+                manager.AddComponent(plugin);
+
+            World = new World();
+            World.Build(2);
+            NetworkManager nm = NetworkManager.Singleton;
+            if (_joinPort > 0) nm.StartClient(_joinPort);
+            else nm.StartHost(_hostPort);
+            if (nm.IsServer) World.Players[0].NetworkObject.SpawnWithOwnership(NetworkManager.ServerClientId);
+            _clock.Start();
+            RunFrames(1);
+        }
+
+        /// <summary>Runs frames at the fixed step, paced to the wall clock as a game's frames are.</summary>
+        public void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                double wait = _nextFrameAt - _clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+                _nextFrameAt = Math.Max(_nextFrameAt, _clock.Elapsed.TotalSeconds) + FrameSeconds;
+                EngineLoop.RunFrame(FrameSeconds);
+            }
+        }
+
+        public void RunSeconds(float seconds) => RunFrames(Math.Max(1, (int)Math.Round(seconds / FrameSeconds)));
+
+        /// <summary>Carries out one typed command and returns what it prints.</summary>
+        public string Execute(string line)
+        {
+            string[] parts = line.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return "";
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0].ToLowerInvariant())
+            {
+                case "type": return World.Terminal.Submit(arg).TrimEnd();
+                case "land": World.Round.inShipPhase = false; World.Round.shipHasLanded = true; return "landed";
+                case "leave": return Leave();
+                case "vent": return ReleaseVent(int.Parse(arg, CultureInfo.InvariantCulture));
+                case "run": RunSeconds(float.Parse(arg, CultureInfo.InvariantCulture)); return "ran " + arg + " s";
+                case "press": return World.Round.localPlayerController.PressInteract() ? "pressed" : "nothing to press";
+                case "key": Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); return "key " + arg;
+                case "stall": Thread.Sleep(int.Parse(arg, CultureInfo.InvariantCulture)); EngineLoop.RunFrame(int.Parse(arg, CultureInfo.InvariantCulture) / 1000f); return "stalled " + arg + " ms";
+                case "screen": return WriteDisplay("MainDisplay", arg);
+                case "wave": return WriteDisplay("CircularDisplay", arg);
+                case "state": return State();
+                default: return "unknown command: " + parts[0];
+            }
+        }
+
+        public void Quit()
+        {
+            Application.Quit();
+            NetworkManager.Singleton?.Shutdown();
+        }
+
+        private string Leave()
+        {
+            World.Round.inShipPhase = true; World.Round.shipHasLanded = false;
+            foreach (EnemyAI enemy in World.Rounds.SpawnedEnemies) if (enemy != null) UnityEngine.Object.Destroy(enemy.gameObject);
+            World.Rounds.SpawnedEnemies.Clear();
+            foreach (EnemyVent vent in World.Vents) vent.occupied = true;
+            return "left";
+        }
+
+        private string ReleaseVent(int index)
+        {
+            if (index < 0 || index >= World.Vents.Count) return "no vent " + index;
+            if (!World.Vents[index].occupied) return "vent " + index + " is empty";
+            World.Rounds.SpawnEnemyFromVent(World.Vents[index]);
+            return "vent " + index + " released " + World.Vents[index].enemyType.enemyName;
+        }
+
+        private string WriteDisplay(string child, string file)
+        {
+            GameObject console = Console();
+            Transform display = console != null ? FindChild(console.transform, child) : null;
+            Material material = display != null ? display.GetComponent<Renderer>()?.sharedMaterial : null;
+            Texture2D texture = material == null ? null : (material.GetTexture("_UnlitColorMap") ?? material.GetTexture("_BaseColorMap") ?? material.GetTexture("_MainTex")) as Texture2D;
+            if (texture == null) return "no " + child + " texture";
+            File.WriteAllBytes(file, texture.EncodeToPNG());
+            return "wrote " + file + " " + texture.width + "x" + texture.height;
+        }
+
+        /// <summary>One line: console, screen state, lamp, printed rows and the threat reading.</summary>
+        private string State()
+        {
+            Type presenter = Plugin.GetType(PluginAssembly + ".ThreatComputerScreenPresenter");
+            Type lamp = Plugin.GetType(PluginAssembly + ".ThreatComputerWarningIndicator");
+            Type sampler = Plugin.GetType(PluginAssembly + ".ThreatComputerThreatSampler");
+            Type waveform = Plugin.GetType(PluginAssembly + ".ThreatComputerWaveformPresenter");
+            object reading = sampler.GetProperty("Latest", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            int living = (int)Field(reading, "LivingCount");
+            float power = (float)Field(reading, "CombinedPower");
+            bool host = (bool)Field(reading, "HasHostNormalization");
+            float count01 = host ? (float)Field(reading, "HostNormalizedCount") : (float)waveform.GetMethod("HostNormalizedCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { living });
+            float power01 = host ? (float)Field(reading, "HostNormalizedPower") : (float)waveform.GetMethod("HostNormalizedPower", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { power });
+            GameObject console = Console();
+            return string.Format(CultureInfo.InvariantCulture, "console={0} screen={1} lamp={2} rows={3}/{4} living={5} power={6:F1} count01={7:F2} power01={8:F2}",
+                console == null ? "none" : console.name, Static(presenter, "_state"), (bool)Static(lamp, "_wasOn") ? "on" : "off",
+                Static(presenter, "_revealedRows"), Static(presenter, "_printHeight"), living, power, count01, power01);
+        }
+
+        private GameObject Console()
+        {
+            int index = World.Round.unlockablesList.unlockables.FindIndex(u => u.unlockableName == "Threat Computer");
+            if (index >= 0 && World.Round.SpawnedShipUnlockables.TryGetValue(index, out GameObject spawned) && spawned != null) return spawned;
+            return UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>().Select(p => p.gameObject).FirstOrDefault(g => g.name.StartsWith("ThreatDetectionComputer_Furniture"));
+        }
+
+        private static object Static(Type type, string name) => type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        private static object Field(object instance, string name) => instance.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(instance);
+
+        private static Transform FindChild(Transform parent, string name)
+        {
+            foreach (Transform child in parent) { if (child.name == name) return child; Transform found = FindChild(child, name); if (found != null) return found; }
+            return null;
+        }
+
+        private static void CopyTree(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+        }
+    }
+}
