@@ -50,7 +50,10 @@ namespace ThreatComputerHost
             GameObject network = new GameObject("NetworkManager");
             network.AddComponent<NetworkManager>();
             // BepInEx puts every plugin on one hidden manager object, dependencies first.
-            Plugin = Assembly.LoadFrom(Path.Combine(pluginDir, PluginAssembly + ".dll"));
+            // A process that already references the plugin (the tests) uses that copy; the host
+            // program itself loads it from the plugins folder.
+            try { Plugin = Assembly.Load(new AssemblyName(PluginAssembly)); }
+            catch (FileNotFoundException) { Plugin = Assembly.LoadFrom(Path.Combine(pluginDir, PluginAssembly + ".dll")); }
             GameObject manager = new GameObject("BepInEx_Manager") { hideFlags = HideFlags.HideAndDontSave };
             foreach (Type plugin in new[] { typeof(LethalLib.Modules.Plugin) }.Concat(Plugin.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract)))
                 manager.AddComponent(plugin);

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 [assembly: AssemblyVersion("0.1.12.72")]
 [assembly: AssemblyFileVersion("0.1.12.72")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ThreatDetectionComputer.Tests")]
 namespace ThreatDetectionComputer.PhotoPrototype
 {
     // Pool of hidden scan proxy GameObjects carrying a MeshFilter + MeshRenderer.
