@@ -26,7 +26,9 @@ namespace ThreatComputerHost
         public string LogPath => Path.Combine(BepInExRoot, "LogOutput.log");
         public Assembly Plugin { get; private set; }
         internal World World { get; private set; }
+        private const string RoundMessage = "ThreatComputerHost.Round";
         private readonly int _hostPort, _joinPort;
+        private byte[] _sentRound;
         private readonly Stopwatch _clock = new Stopwatch();
         private double _nextFrameAt;
 
@@ -36,7 +38,8 @@ namespace ThreatComputerHost
             _hostPort = hostPort; _joinPort = joinPort;
         }
 
-        public void Start()
+        /// <summary>Starts the game; false when the network cannot start (the port is taken, or no host listens on it).</summary>
+        public bool Start()
         {
             string pluginDir = Path.Combine(BepInExRoot, "plugins", PluginAssembly);
             Directory.CreateDirectory(Path.Combine(BepInExRoot, "config"));
@@ -61,11 +64,22 @@ namespace ThreatComputerHost
             World = new World();
             World.Build(2);
             NetworkManager nm = NetworkManager.Singleton;
-            if (_joinPort > 0) nm.StartClient(_joinPort);
-            else nm.StartHost(_hostPort);
-            if (nm.IsServer) World.Players[0].NetworkObject.SpawnWithOwnership(NetworkManager.ServerClientId);
+            nm.OnClientConnectedCallback += OnClientConnected;
+            nm.OnClientDisconnectCallback += OnClientDisconnected;
+            if (_joinPort > 0 ? !nm.StartClient(_joinPort) : !nm.StartHost(_hostPort)) return false;
+            if (!nm.IsServer) nm.CustomMessagingManager.RegisterNamedMessageHandler(RoundMessage, OnRound);
             _clock.Start();
             RunFrames(1);
+            return true;
+        }
+
+        /// <summary>A client whose host has gone: one more frame handles the loss, and the program can end.</summary>
+        public bool HostGone()
+        {
+            NetworkManager nm = NetworkManager.Singleton;
+            if (_joinPort == 0 || nm == null) return false;
+            if (nm.IsListening && nm.TransportClosed) RunFrames(1);
+            return !nm.IsListening;
         }
 
         /// <summary>Runs frames at the fixed step, paced to the wall clock as a game's frames are.</summary>
@@ -77,6 +91,7 @@ namespace ThreatComputerHost
                 if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
                 _nextFrameAt = Math.Max(_nextFrameAt, _clock.Elapsed.TotalSeconds) + FrameSeconds;
                 EngineLoop.RunFrame(FrameSeconds);
+                SyncRound();
             }
         }
 
@@ -91,6 +106,7 @@ namespace ThreatComputerHost
             switch (parts[0].ToLowerInvariant())
             {
                 case "type": return World.Terminal.Submit(arg).TrimEnd();
+                case "land" or "leave" or "vent" when !NetworkManager.Singleton.IsServer: return "only the host can " + parts[0];
                 case "land": World.Round.inShipPhase = false; World.Round.shipHasLanded = true; return "landed";
                 case "leave": return Leave();
                 case "vent": return ReleaseVent(int.Parse(arg, CultureInfo.InvariantCulture));
@@ -109,6 +125,67 @@ namespace ThreatComputerHost
         {
             Application.Quit();
             NetworkManager.Singleton?.Shutdown();
+        }
+
+        /// <summary>The game's part of a connection: player i belongs to client i, on both sides; a client plays its own.</summary>
+        private void OnClientConnected(ulong clientId)
+        {
+            if (clientId >= (ulong)World.Players.Length) return;
+            PlayerControllerB player = World.Players[clientId];
+            player.actualClientId = clientId; player.isPlayerControlled = true;
+            if (NetworkManager.Singleton.IsServer) { player.NetworkObject.SpawnAsPlayerObject(clientId); _sentRound = null; }
+            else World.Round.localPlayerController = player;
+        }
+
+        private void OnClientDisconnected(ulong clientId)
+        {
+            if (!NetworkManager.Singleton.IsServer || clientId == NetworkManager.ServerClientId || clientId >= (ulong)World.Players.Length) return;
+            World.Players[clientId].isPlayerControlled = false;
+            World.Players[clientId].NetworkObject.Despawn(false);
+        }
+
+        /// <summary>
+        /// The game's own sync, host to clients, after a frame when it changed: the ship phase, and each bought
+        /// unlockable with its storage flag and the network id of its spawned object (0: none).
+        /// </summary>
+        private void SyncRound()
+        {
+            NetworkManager nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsServer || nm.ConnectedClients.Count < 2) return;
+            MemoryStream buffer = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(buffer);
+            w.Write(World.Round.inShipPhase); w.Write(World.Round.shipHasLanded);
+            List<UnlockableItem> items = World.Round.unlockablesList.unlockables;
+            for (int i = 0; i < items.Count; i++)
+            {
+                if (!items[i].hasBeenUnlockedByPlayer) continue;
+                World.Round.SpawnedShipUnlockables.TryGetValue(i, out GameObject spawned);
+                NetworkObject obj = spawned != null ? spawned.GetComponent<NetworkObject>() : null;
+                w.Write(i); w.Write(items[i].inStorage); w.Write(obj != null && obj.IsSpawned ? obj.NetworkObjectId : 0UL);
+            }
+            byte[] round = buffer.ToArray();
+            if (_sentRound != null && round.SequenceEqual(_sentRound)) return;
+            _sentRound = round;
+            using FastBufferWriter writer = new FastBufferWriter(round.Length, Unity.Collections.Allocator.Temp);
+            foreach (byte b in round) writer.WriteByteSafe(b);
+            foreach (ulong client in nm.ConnectedClientsIds.Where(c => c != NetworkManager.ServerClientId)) nm.CustomMessagingManager.SendNamedMessage(RoundMessage, client, writer);
+        }
+
+        private void OnRound(ulong sender, FastBufferReader reader)
+        {
+            byte[] bytes = new byte[reader.Length];
+            for (int i = 0; i < bytes.Length; i++) reader.ReadByteSafe(out bytes[i]);
+            BinaryReader r = new BinaryReader(new MemoryStream(bytes));
+            World.Round.inShipPhase = r.ReadBoolean(); World.Round.shipHasLanded = r.ReadBoolean();
+            while (r.BaseStream.Position < bytes.Length)
+            {
+                int index = r.ReadInt32();
+                UnlockableItem item = World.Round.unlockablesList.unlockables[index];
+                item.hasBeenUnlockedByPlayer = true; item.inStorage = r.ReadBoolean();
+                ulong id = r.ReadUInt64();
+                NetworkObject obj = UnityEngine.Object.FindObjectsOfType<NetworkObject>().FirstOrDefault(o => o.IsSpawned && o.NetworkObjectId == id);
+                if (obj != null) World.Round.SpawnedShipUnlockables[index] = obj.gameObject;
+            }
         }
 
         private string Leave()

@@ -1,6 +1,8 @@
 // Command line: dotnet run --project host -- [--dir FOLDER] [--host PORT | --join PORT], then one command a line.
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.Threading;
 
 namespace ThreatComputerHost
 {
@@ -18,11 +20,20 @@ namespace ThreatComputerHost
                 else { Console.Error.WriteLine("usage: host [--dir FOLDER] [--host PORT | --join PORT]"); return 2; }
             }
             GameHost host = new GameHost(dir, hostPort, joinPort);
-            host.Start();
-            Console.WriteLine("ready: BepInEx folder " + host.BepInExRoot);
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            if (!host.Start())
             {
+                Console.Error.WriteLine(joinPort > 0 ? "no host on port " + joinPort : "cannot listen on port " + hostPort);
+                host.Quit();
+                return 1;
+            }
+            Console.WriteLine("ready: BepInEx folder " + host.BepInExRoot);
+            // Lines are read on their own thread, so a client waiting for one still notices its host leaving.
+            BlockingCollection<string> lines = new BlockingCollection<string>();
+            new Thread(() => { string read; while ((read = Console.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            while (!lines.IsCompleted)
+            {
+                if (host.HostGone()) { Console.WriteLine("host left: quitting"); break; }
+                if (!lines.TryTake(out string line, 200)) continue;
                 if (line.Trim() == "quit") break;
                 try { Console.WriteLine(host.Execute(line)); }
                 catch (Exception e) { Console.WriteLine("error: " + e.Message); }

@@ -46,16 +46,22 @@ namespace Unity.Netcode
 
         private void Awake() { Singleton = this; }
 
-        public void AddNetworkPrefab(GameObject prefab) { if (prefab != null) Prefabs[prefab.name] = prefab; }
+        public void AddNetworkPrefab(GameObject prefab)
+        {
+            if (prefab == null) return;
+            Prefabs[prefab.name] = prefab;
+            NetworkObject obj = prefab.GetComponent<NetworkObject>();
+            if (obj != null) obj.PrefabName = prefab.name;
+        }
 
         /// <summary>Starts this process as the host: server and local client 0. Stand-in: clients join on the given loopback port (0: none).</summary>
         public bool StartHost(int port = 0)
         {
+            if (port > 0 && !Listen(port)) return false;
             IsServer = true; IsClient = true; IsListening = true; IsConnectedClient = true; LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
             OnClientConnectedCallback?.Invoke(ServerClientId);
-            if (port > 0) Listen(port);
             return true;
         }
 
@@ -64,6 +70,7 @@ namespace Unity.Netcode
             if (!IsListening) return;
             bool server = IsServer;
             IsListening = false; IsConnectedClient = false;
+            CloseTransport();
             if (server) OnServerStopped?.Invoke(IsHost);
             OnClientStopped?.Invoke(IsHost);
             IsServer = false; IsClient = false;
@@ -77,12 +84,15 @@ namespace Unity.Netcode
             obj.OwnerClientId = ownerClientId;
             obj.IsSpawned = true;
             Spawned[obj.NetworkObjectId] = obj;
+            if (obj.IsPlayerObject && ConnectedClients.TryGetValue(ownerClientId, out NetworkClient client)) client.PlayerObject = obj;
+            BroadcastSpawn(obj);
         }
 
-        internal void DespawnObject(NetworkObject obj)
+        internal void DespawnObject(NetworkObject obj, bool destroy)
         {
             Spawned.Remove(obj.NetworkObjectId);
             obj.IsSpawned = false;
+            if (IsServer) BroadcastDespawn(obj, destroy);
         }
     }
 
@@ -95,10 +105,14 @@ namespace Unity.Netcode
         public bool IsSpawned { get; internal set; }
         public bool IsOwner => NetworkManager.Singleton != null && IsSpawned && OwnerClientId == NetworkManager.Singleton.LocalClientId;
         public bool IsPlayerObject { get; internal set; }
+        /// <summary>The registered prefab this object is (a clone of); null for an object placed in the scene.</summary>
+        internal string PrefabName;
         public void Spawn(bool destroyWithScene = false) => NetworkManager.Singleton.SpawnObject(this, NetworkManager.ServerClientId);
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => NetworkManager.Singleton.SpawnObject(this, clientId);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) { IsPlayerObject = true; NetworkManager.Singleton.SpawnObject(this, clientId); }
-        public void Despawn(bool destroy = true) { NetworkManager.Singleton?.DespawnObject(this); if (destroy) Destroy(gameObject); }
+        public void Despawn(bool destroy = true) { NetworkManager.Singleton?.DespawnObject(this, destroy); if (destroy) Destroy(gameObject); }
+        /// <summary>Destroying a spawned object despawns it (on the host, for everyone).</summary>
+        private void OnDestroy() { if (IsSpawned) NetworkManager.Singleton?.DespawnObject(this, true); }
     }
 
     public class NetworkBehaviour : MonoBehaviour
