@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ThreatDetectionComputer.Tests
 {
+    [Collection("Engine")]
     public class ConfigTests
     {
         [Fact]
