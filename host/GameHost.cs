@@ -130,10 +130,12 @@ namespace ThreatComputerHost
         /// <summary>The game's part of a connection: player i belongs to client i, on both sides; a client plays its own.</summary>
         private void OnClientConnected(ulong clientId)
         {
+            bool server = NetworkManager.Singleton.IsServer;
+            if (server) _sentRound = null;
             if (clientId >= (ulong)World.Players.Length) return;
             PlayerControllerB player = World.Players[clientId];
             player.actualClientId = clientId; player.isPlayerControlled = true;
-            if (NetworkManager.Singleton.IsServer) { player.NetworkObject.SpawnAsPlayerObject(clientId); _sentRound = null; }
+            if (server) player.NetworkObject.SpawnAsPlayerObject(clientId);
             else World.Round.localPlayerController = player;
         }
 
