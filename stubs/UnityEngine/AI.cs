@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AI: the NavMesh is the top faces of the floor colliders the game bakes in.
-// SamplePosition finds the nearest floor point within maxDistance; CalculatePath is the straight segment.
+// SamplePosition finds the nearest floor point within maxDistance; CalculatePath is the straight segment,
+// partial where a wall or other solid collider (not an agent) stands across it, as walls carve a baked NavMesh.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -74,8 +75,11 @@ namespace UnityEngine.AI
         {
             path.ClearCorners();
             if (!SamplePosition(sourcePosition, out NavMeshHit a, 0.5f, filter) || !SamplePosition(targetPosition, out NavMeshHit b, 0.5f, filter)) return false;
-            path.corners = new[] { a.position, b.position };
-            path.status = NavMeshPathStatus.PathComplete;
+            Vector3 step = b.position - a.position;
+            RaycastHit[] walls = step.sqrMagnitude < 1e-6f ? new RaycastHit[0] : Physics.RaycastAll(a.position + Vector3.up * 0.5f, step.normalized, step.magnitude, ~0, QueryTriggerInteraction.Ignore)
+                .Where(h => !Floors.Contains(h.collider) && h.collider.GetComponentInParent<NavMeshAgent>() == null).OrderBy(h => h.distance).ToArray();
+            path.corners = walls.Length == 0 ? new[] { a.position, b.position } : new[] { a.position, a.position + step.normalized * walls[0].distance };
+            path.status = walls.Length == 0 ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
         }
     }

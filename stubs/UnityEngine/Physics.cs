@@ -132,8 +132,9 @@ namespace UnityEngine
             Vector3 mn = b.min, mx = b.max;
             float[] d = { Math.Abs(p.x - mn.x), Math.Abs(p.x - mx.x), Math.Abs(p.y - mn.y), Math.Abs(p.y - mx.y), Math.Abs(p.z - mn.z), Math.Abs(p.z - mx.z) };
             Vector3[] n = { Vector3.left, Vector3.right, Vector3.down, Vector3.up, Vector3.back, Vector3.forward };
-            int best = 0;
-            for (int i = 1; i < 6; i++) if (d[i] < d[best]) best = i;
+            // On an edge the top or bottom face wins, as a ray landing on a floor's rim hits its top.
+            int best = 2;
+            foreach (int i in new[] { 3, 0, 1, 4, 5 }) if (d[i] < d[best]) best = i;
             return n[best];
         }
     }
