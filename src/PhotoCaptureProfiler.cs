@@ -118,17 +118,18 @@ namespace ThreatDetectionComputer.PhotoPrototype
             lock (Gate) { if (_current != null) FinishLocked("round-left", false); }
         }
 
-        internal static void NoteSpawn(string enemy, string source) { Event("spawn enemy=" + enemy + " source=" + source); }
+        internal static void NoteSpawn(string enemy, string source) { if (_enabled) Event("spawn enemy=" + enemy + " source=" + source); }
 
         internal static void NoteProxyLifecycle(int created, int reused, int unpooled, int released, int destroyed, int retained, int idle)
         {
-            Event("proxies created=" + created + " reused=" + reused + " unpooled=" + unpooled + " released=" + released
+            // The text is only built while profiling is on.
+            if (_enabled) Event("proxies created=" + created + " reused=" + reused + " unpooled=" + unpooled + " released=" + released
                 + " destroyed=" + destroyed + " retained=" + retained + " idle=" + idle);
         }
 
         internal static void RecordWorkerTimeline(long scheduledTicks, long startedTicks, long finishedTicks, int threadId, long allocatedBytes)
         {
-            Event("worker thread=" + threadId + " queuedMs=" + Milliseconds(startedTicks - scheduledTicks).ToString("F3", Inv)
+            if (_enabled) Event("worker thread=" + threadId + " queuedMs=" + Milliseconds(startedTicks - scheduledTicks).ToString("F3", Inv)
                 + " runMs=" + Milliseconds(finishedTicks - startedTicks).ToString("F3", Inv) + " allocatedBytes=" + allocatedBytes);
         }
 
