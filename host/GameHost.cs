@@ -113,7 +113,7 @@ namespace ThreatComputerHost
                 case "run": RunSeconds(float.Parse(arg, CultureInfo.InvariantCulture)); return "ran " + arg + " s";
                 case "press": return World.Round.localPlayerController.PressInteract() ? "pressed" : "nothing to press";
                 case "key": Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); return "key " + arg;
-                case "stall": Thread.Sleep(int.Parse(arg, CultureInfo.InvariantCulture)); EngineLoop.RunFrame(int.Parse(arg, CultureInfo.InvariantCulture) / 1000f); return "stalled " + arg + " ms";
+                case "stall": return Stall(int.Parse(arg, CultureInfo.InvariantCulture));
                 case "screen": return WriteDisplay("MainDisplay", arg);
                 case "wave": return WriteDisplay("CircularDisplay", arg);
                 case "state": return State();
@@ -188,6 +188,14 @@ namespace ThreatComputerHost
                 NetworkObject obj = UnityEngine.Object.FindObjectsOfType<NetworkObject>().FirstOrDefault(o => o.IsSpawned && o.NetworkObjectId == id);
                 if (obj != null) World.Round.SpawnedShipUnlockables[index] = obj.gameObject;
             }
+        }
+
+        /// <summary>One frame that takes the given time, as a game's frame does when something blocks it.</summary>
+        private static string Stall(int milliseconds)
+        {
+            Thread.Sleep(milliseconds);
+            EngineLoop.RunFrame(milliseconds / 1000f);
+            return "stalled " + milliseconds + " ms";
         }
 
         private string Leave()
