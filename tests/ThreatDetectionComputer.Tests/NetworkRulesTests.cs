@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using ThreatDetectionComputer.PhotoPrototype;
 using Unity.Netcode;
@@ -209,9 +208,7 @@ namespace ThreatDetectionComputer.Tests
             {
                 try
                 {
-                    ConfigFile config = new ConfigFile(Path.Combine(HostProcess.NewDir(), "net.cfg"), true);
-                    ThreatComputerPlayerSettings.Initialize(config, BepInEx.Logging.Logger.CreateLogSource("Tests"));
-                    ThreatComputerScreenPresenter.Initialize(config, BepInEx.Logging.Logger.CreateLogSource("Tests"));
+                    ScreenTests.StartPresenter();
                     _console.AddComponent<PlaceableShipObject>();
                     GameObject main = new GameObject("MainDisplay"), hotspot = new GameObject("MainScreenInteraction");
                     foreach (GameObject child in new[] { main, hotspot, new GameObject("CircularDisplay") }) child.transform.SetParent(_console.transform);

@@ -34,7 +34,8 @@ namespace ThreatDetectionComputer.Tests
 
         private static readonly byte[] Photo = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "plugin", "Textures", "MainDisplay_Standby.png"));
 
-        private static void StartPresenter()
+        /// <summary>Player settings and the screen presenter started on a fresh config, as the plugin starts them.</summary>
+        internal static void StartPresenter()
         {
             string path = Path.Combine(HostProcess.NewDir(), "screen.cfg");
             ConfigFile config = new ConfigFile(path, true);
