@@ -106,11 +106,15 @@ namespace ThreatComputerHost
             switch (parts[0].ToLowerInvariant())
             {
                 case "type": return World.Terminal.Submit(arg).TrimEnd();
-                case "land" or "leave" or "vent" when !NetworkManager.Singleton.IsServer: return "only the host can " + parts[0];
+                case "land" or "leave" or "vent" or "place" or "store" or "unstore" when !NetworkManager.Singleton.IsServer: return "only the host can " + parts[0];
                 case "land": World.Round.inShipPhase = false; World.Round.shipHasLanded = true; return "landed";
                 case "leave": return Leave();
                 case "vent": return ReleaseVent(int.Parse(arg, CultureInfo.InvariantCulture));
                 case "run": RunSeconds(float.Parse(arg, CultureInfo.InvariantCulture)); return "ran " + arg + " s";
+                case "build": ShipBuildModeManager.Instance.InBuildMode = true; return "build mode";
+                case "place": return Place(arg);
+                case "store": return Store();
+                case "unstore": return Unstore();
                 case "press": return World.Round.localPlayerController.PressInteract() ? "pressed" : "nothing to press";
                 case "key": Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); return "key " + arg;
                 case "stall": return Stall(int.Parse(arg, CultureInfo.InvariantCulture));
@@ -207,6 +211,42 @@ namespace ThreatComputerHost
             return "left";
         }
 
+        /// <summary>The build-mode placement of the console at ship-local X, Z; it ends build mode.</summary>
+        private string Place(string arg)
+        {
+            GameObject console = Console();
+            if (console == null) return "no console to place";
+            if (!ShipBuildModeManager.Instance.InBuildMode) return "not in build mode: type build first";
+            string[] xz = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            PlaceableShipObject placeable = console.GetComponent<PlaceableShipObject>();
+            Vector3 local = new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), placeable.yOffset, float.Parse(xz[1], CultureInfo.InvariantCulture));
+            ShipBuildModeManager.Instance.PlaceShipObject(World.Round.elevatorTransform.TransformPoint(local), Vector3.zero, placeable);
+            ShipBuildModeManager.Instance.InBuildMode = false;
+            return "placed at " + xz[0] + " " + xz[1];
+        }
+
+        /// <summary>Build mode's storage: the console's scene object goes away and its unlockable is marked stored.</summary>
+        private string Store()
+        {
+            GameObject console = Console();
+            if (console == null) return "no console to store";
+            int index = ConsoleIndex();
+            World.Round.unlockablesList.unlockables[index].inStorage = true;
+            World.Round.SpawnedShipUnlockables.Remove(index);
+            console.GetComponent<NetworkObject>().Despawn();
+            return "stored";
+        }
+
+        /// <summary>Takes the stored console out again through the game's spawn from storage.</summary>
+        private string Unstore()
+        {
+            int index = ConsoleIndex();
+            if (index < 0 || !World.Round.unlockablesList.unlockables[index].inStorage) return "nothing stored";
+            World.Round.unlockablesList.unlockables[index].inStorage = false;
+            World.Round.SpawnUnlockable(index, true);
+            return "unstored";
+        }
+
         private string ReleaseVent(int index)
         {
             if (index < 0 || index >= World.Vents.Count) return "no vent " + index;
@@ -245,9 +285,11 @@ namespace ThreatComputerHost
                 Static(presenter, "_revealedRows"), Static(presenter, "_printHeight"), living, power, count01, power01);
         }
 
+        private int ConsoleIndex() => World.Round.unlockablesList.unlockables.FindIndex(u => u.unlockableName == "Threat Computer");
+
         private GameObject Console()
         {
-            int index = World.Round.unlockablesList.unlockables.FindIndex(u => u.unlockableName == "Threat Computer");
+            int index = ConsoleIndex();
             if (index >= 0 && World.Round.SpawnedShipUnlockables.TryGetValue(index, out GameObject spawned) && spawned != null) return spawned;
             return UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>().Select(p => p.gameObject).FirstOrDefault(g => g.name.StartsWith("ThreatDetectionComputer_Furniture"));
         }

@@ -10,7 +10,7 @@ namespace ThreatComputerHost
 {
     internal sealed class World
     {
-        internal const int RoomLayer = 8, InteractableLayer = 9, EnemiesLayer = 19;
+        internal const int RoomLayer = 8, InteractableLayer = 9, EnemiesLayer = 19, PlaceableLayer = 26;
         internal StartOfRound Round;
         internal RoundManager Rounds;
         internal Terminal Terminal;
@@ -26,7 +26,7 @@ namespace ThreatComputerHost
         {
             LayerMask.DefineLayer(3, "Player"); LayerMask.DefineLayer(RoomLayer, "Room"); LayerMask.DefineLayer(InteractableLayer, "InteractableObject");
             LayerMask.DefineLayer(14, "MapRadar"); LayerMask.DefineLayer(EnemiesLayer, "Enemies"); LayerMask.DefineLayer(22, "ScanNode");
-            LayerMask.DefineLayer(26, "PlaceableShipObjects");
+            LayerMask.DefineLayer(PlaceableLayer, "PlaceableShipObjects");
         }
 
         internal void Build(int playerCount)
@@ -63,6 +63,10 @@ namespace ThreatComputerHost
             Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Cozy lights", unlockableType = 1, canBeStored = true });
             Rounds = systems.AddComponent<RoundManager>();
             systems.AddComponent<ShipBuildModeManager>().placementMask = 1 << RoomLayer;
+            // One piece of the game's own furniture, with its large-furniture placement sound (silence).
+            GameObject cabinet = Box("FileCabinet", ship.transform, new Vector3(-4f, 1f, 3f), new Vector3(1f, 2f, 0.6f), new Color(0.35f, 0.4f, 0.35f), PlaceableLayer).gameObject;
+            cabinet.AddComponent<AudioSource>().playOnAwake = false;
+            cabinet.AddComponent<PlaceableShipObject>().placeObjectSFX = AudioClip.Create("MoveShipObjectBig", 22050, 1, 44100, false);
 
             // Every player stands in the ship facing the console's spawn point, from which the
             // main display is within reach.

@@ -264,10 +264,11 @@ internal static class ThreatComputerShipFurniture {
         if (_lastBuildMode != buildMode) { _lastBuildMode = buildMode; _log?.LogInfo("[i41 Lifecycle] Local ship build mode " + (buildMode ? "started" : "ended") + "; furnitureNetId=" + AttachedNetworkId + " activePhotoState=" + ThreatComputerScreenPresenter.NetworkStateCode + " worldPosition=" + _attachedInstance.transform.position + "; printing retains the original host start time."); }
     }
     /// <summary>
-    /// Detaches in the reverse order of attaching.
+    /// Detaches in the reverse order of attaching. The check is by reference, because a stored
+    /// console's instance is already destroyed when this runs.
     /// </summary>
     static void Detach() {
-        if (_attachedInstance == null) return;
+        if ((object)_attachedInstance == null) return;
         _log?.LogInfo("[i41 Lifecycle] Furniture detached/stored: networkId=" + AttachedNetworkId + " state=" + ThreatComputerScreenPresenter.NetworkStateCode + " printingPhoto=" + ThreatComputerScreenPresenter.NetworkPrintingPhotoId + " displayedPhoto=" + ThreatComputerScreenPresenter.NetworkDisplayedPhotoId + "; logical photo and host clock retained.");
         ThreatComputerWaveformPresenter.Detach(); ThreatComputerWarningIndicator.Detach(); ThreatComputerScreenInteraction.Detach(); ThreatComputerScreenEnvironmentLight.Detach(); ThreatComputerScreenPresenter.Detach(); _attachedInstance = null; _sawBuildMode = false;
     }

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ThreatDetectionComputer.PhotoPrototype;
 using Xunit;
@@ -31,6 +33,33 @@ namespace ThreatDetectionComputer.Tests
             Assert.DoesNotContain("Threat Computer", output.Substring(output.IndexOf("ready:")));
             Assert.Contains("[There was no action supplied with the word.]", output);
             Assert.Contains("[FurnitureStore] Native SpawnUnlockable completed: index=2", host.Log);
+        }
+
+        [Fact]
+        public void BuildModeMovesAndStorageKeepsThePrintTimeline()
+        {
+            using HostProcess host = HostProcess.Run(HostProcess.NewDir("[00 - Player Settings]\nPrintDurationSeconds = 12\nPendingPhotoLifetimeSeconds = 60\n"),
+                "store", "unstore", "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 8",
+                "build", "run 0.3", "state", "run 0.3", "state", "run 0.3", "state", "press", "place 1.5 -0.5", "run 0.3", "state", "run 0.3", "state",
+                "screen moved.png", "press", "build", "run 0.1", "place 0 -0.5", "run 0.1", "press", "run 3", "store", "run 5", "unstore", "run 0.1", "state");
+            string[] states = host.Output.Split('\n').Where(l => l.StartsWith("console=")).ToArray();
+            Assert.Contains("no console to store", host.Output);
+            Assert.Contains("nothing stored", host.Output);
+            Assert.All(states.Take(3), s => Assert.Contains("screen=PhotoPending lamp=off", s));
+            Assert.Contains(states.Skip(3).Take(2), s => s.Contains("lamp=on"));
+            Assert.Contains("wrote moved.png", host.Output);
+            // Refused in build mode, then out of reach at 1.5 m to the side, then pressed once back in front of the player.
+            Assert.Equal(2, host.Output.Split("nothing to press").Length - 1);
+            Assert.Contains("pressed", host.Output);
+            string log = host.Log;
+            Assert.Contains("[FurnitureStore] Native furniture placement SFX ready: 'MoveShipObjectBig' copied from 'FileCabinet'", log);
+            Assert.Contains("Local ship build mode started; furnitureNetId=2 activePhotoState=1 worldPosition=(1.50, 0.50, -0.50)", log);
+            Assert.Contains("[i41 Lifecycle] Furniture detached/stored: networkId=0 state=2 printingPhoto=1", log);
+            Assert.Contains("[i41 Lifecycle] Furniture deployed/reattached: networkId=4 state=2 printingPhoto=1", log);
+            // Stored 3 s into a 12 s print and back 5 s later: the reveal is past half, not restarted.
+            string[] rows = states[5].Split(" rows=")[1].Split(' ')[0].Split('/');
+            Assert.Contains("screen=Printing", states[5]);
+            Assert.InRange(float.Parse(rows[0], CultureInfo.InvariantCulture) / float.Parse(rows[1], CultureInfo.InvariantCulture), 0.6f, 0.9f);
         }
 
         [Theory]
