@@ -6,8 +6,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
 {
     /// <summary>
     /// Inward-only block pixelation of the monster. Only pixels either GPU mask marks as monster
-    /// change, and each moves toward the average of the monster pixels in its block, so colour
-    /// neither leaks out of the silhouette nor in from the background.
+    /// change, and each moves toward the average of its whole block, background included, so
+    /// colour never leaks out of the silhouette and the silhouette's edge blocks take the block colour.
     /// </summary>
     internal static class PhotoMonsterPixelation
     {
@@ -38,14 +38,15 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     for (int y = by; y < yEnd; y++)
                         for (int i = y * width + bx; i < y * width + xEnd; i++)
                         {
-                            if (!IsMonster(visibleMask[i], classPixels[i])) continue;
-                            r += pixels[i].r; g += pixels[i].g; b += pixels[i].b; monster++;
+                            r += pixels[i].r; g += pixels[i].g; b += pixels[i].b;
+                            if (IsMonster(visibleMask[i], classPixels[i])) monster++;
                         }
                     if (monster == 0) continue;
                     // Blocks at the right and top edges can be smaller, so the full count is taken
                     // from the clipped size.
-                    if (monster < (yEnd - by) * (xEnd - bx)) result.MixedBlocks++;
-                    float ar = (float)r / monster, ag = (float)g / monster, ab = (float)b / monster;
+                    int size = (yEnd - by) * (xEnd - bx);
+                    if (monster < size) result.MixedBlocks++;
+                    float ar = (float)r / size, ag = (float)g / size, ab = (float)b / size;
                     for (int y = by; y < yEnd; y++)
                         for (int i = y * width + bx; i < y * width + xEnd; i++)
                         {

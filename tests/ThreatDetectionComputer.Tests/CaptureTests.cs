@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using StbImageSharp;
 using Xunit;
 
@@ -9,8 +10,10 @@ namespace ThreatDetectionComputer.Tests
         [Fact]
         public void VentedMonsterIsPhotographedAtTheConfiguredSize()
         {
-            string dir = HostProcess.NewDir("[Release]\nVerboseCaptureLogging = true\n\n[00 - Player Settings]\nWidth = 196\nHeight = 120\nPrintDurationSeconds = 1\n");
-            using HostProcess host = HostProcess.Run(dir, "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 9", "state", "press", "state", "run 1.5", "screen print.png");
+            const string Settings = "\n\n[00 - Player Settings]\nWidth = 196\nHeight = 120\nPrintDurationSeconds = 1\n";
+            string[] commands = { "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 9", "state", "press", "state", "run 1.5", "screen print.png" };
+            string dir = HostProcess.NewDir("[Release]\nVerboseCaptureLogging = true" + Settings);
+            using HostProcess host = HostProcess.Run(dir, commands);
             Assert.Contains("screen=PhotoPending", host.Output);
             // The print shows the photo that SubmitCapturedPhoto stored, fitted to the panel.
             Assert.Contains("screen=Printing lamp=", host.Output);
@@ -30,6 +33,15 @@ namespace ThreatDetectionComputer.Tests
             }
             // A radar scan: green environment around the black monster, not a blank placeholder.
             Assert.True(black > 100 && green > print.Width * print.Height / 4, "black=" + black + " green=" + green);
+
+            // The same capture with monster pixelation on (the preset marker keeps the one-time migration from turning it
+            // off; exported files bring the pixelation report into the log) changes monster pixels, so its print differs.
+            string pixelated = HostProcess.NewDir("[Release]\nVerboseCaptureLogging = true\nExportCaptureFiles = true" + Settings
+                + "\n[Photography]\nPixelateMonsterSilhouette = true\n\n[CaptureIsolation]\nCaptureDefaultsPresetRevision = 1\n");
+            using HostProcess again = HostProcess.Run(pixelated, commands);
+            Match report = Regex.Match(again.Log, @"monster pixelation: configured=True .* changedMonsterPixels=(\d+) .* failure=none");
+            Assert.True(report.Success && int.Parse(report.Groups[1].Value) > 0, report.Value);
+            Assert.NotEqual(print.Data, ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(pixelated, "print.png")), ColorComponents.RedGreenBlue).Data);
         }
     }
 }

@@ -252,7 +252,7 @@ namespace ThreatDetectionComputer.Tests
         }
 
         [Fact]
-        public void PixelationAtStrengthOneAveragesMonsterPixelsPerBlockAndAtZeroChangesNothing()
+        public void PixelationAtStrengthOneGivesMonsterPixelsTheirWholeBlocksAverageAndAtZeroChangesNothing()
         {
             static Color32 P(byte v, byte a = 255) => new Color32(v, (byte)(v + 10), (byte)(v + 20), a);
             // 4 × 4 in 2 × 2 blocks. Block (0,0): pixels 0 and 1 are monster in the visible mask, 4 in the class mask, 5 is not.
@@ -267,11 +267,12 @@ namespace ThreatDetectionComputer.Tests
             Assert.Equal(before, pixels);
             PhotoMonsterPixelation.Result result = PhotoMonsterPixelation.ApplyInPlace(pixels, visible, classes, 4, 4, 2, 1f, CancellationToken.None);
             Color32[] expected = (Color32[])before.Clone();
-            expected[0] = expected[1] = P(40); expected[4] = P(40, 128);
+            // Block (0,0) averages all four pixels, background pixel 5 included, but pixel 5 keeps its colour.
+            expected[0] = expected[1] = P(80); expected[4] = P(80, 128);
             expected[2] = expected[3] = expected[6] = expected[7] = P(50);
             Assert.Equal(expected, pixels);
-            // Pixel 1 already held its block's average, so six pixels changed, each by more than 13; only block (0,0) was mixed.
-            Assert.Equal((6, 6, 1, true), (result.ChangedPixels, result.StronglyChangedPixels, result.MixedBlocks, result.Applied));
+            // Seven monster pixels changed, all but pixel 4 (by 10) by more than 13; only block (0,0) was mixed.
+            Assert.Equal((7, 6, 1, true), (result.ChangedPixels, result.StronglyChangedPixels, result.MixedBlocks, result.Applied));
         }
     }
 }
