@@ -152,6 +152,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 Buffers = "color=" + (ctx.cameraColorBuffer != null && ctx.cameraColorBuffer.rt != null) + " depth=" + (ctx.cameraDepthBuffer != null && ctx.cameraDepthBuffer.rt != null);
                 Material material = mode == MonsterOverrideMode.Black ? _owner._black : _owner._white;
                 if (mode == MonsterOverrideMode.Black) BlackExecutions++; else WhiteExecutions++;
+                // The colour pass, by name: pass 0 of a built HDRP/Unlit is its depth pass.
+                int colorPass = material.FindPass("ForwardOnly");
                 try
                 {
                     foreach (Renderer r in _owner._sources)
@@ -160,7 +162,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                         MeshFilter filter = r.GetComponent<MeshFilter>();
                         int submeshes = filter != null && filter.sharedMesh != null ? filter.sharedMesh.subMeshCount
                             : (r is SkinnedMeshRenderer skinned && skinned.sharedMesh != null ? skinned.sharedMesh.subMeshCount : 0);
-                        for (int s = 0; s < submeshes; s++) { ctx.cmd.DrawRenderer(r, material, s, 0); DrawCalls++; }
+                        for (int s = 0; s < submeshes; s++) { ctx.cmd.DrawRenderer(r, material, s, colorPass); DrawCalls++; }
                     }
                 }
                 catch (Exception e) { Failure = "monster override draw failed: " + e.GetType().Name + ": " + e.Message; }

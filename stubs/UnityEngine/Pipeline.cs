@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Rendering (render pipeline callbacks, command buffers, render state enums) and
 // HDRP's custom-pass types (UnityEngine.Rendering.HighDefinition). A custom pass bound to a camera runs
-// its Execute during that camera's Render; its DrawRenderer calls draw at once in the override colour.
+// its Execute during that camera's Render; its DrawRenderer calls draw at once in the override colour when the
+// pass drawn writes colour, and not at all otherwise (no depth-only draw).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +44,7 @@ namespace UnityEngine.Rendering
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass)
         {
             if (Target == null) throw new InvalidOperationException("CommandBuffer has no render target outside a render.");
-            if (renderer == null || material == null) return;
+            if (renderer == null || material == null || !material.shader.WritesColor(shaderPass)) return;
             Mesh mesh = renderer.RenderMesh;
             if (mesh == null || submeshIndex < 0 || submeshIndex >= mesh.subMeshCount) return;
             Target.DrawMesh(renderer.transform.localToWorldMatrix, mesh, submeshIndex, material.FlatColor);

@@ -16,9 +16,17 @@ namespace UnityEngine
             { "HDRP/Lit", Common.Concat(new[] { "_BaseColor", "_BaseColorMap", "_Metallic", "_Smoothness" }).ToArray() },
             { "HDRP/Unlit", Common.Concat(new[] { "_UnlitColor", "_UnlitColorMap" }).ToArray() },
         };
+        // The built shader's passes in order, as far as the files call for them.
+        private static readonly Dictionary<string, string[]> KnownPasses = new Dictionary<string, string[]>
+        {
+            { "HDRP/Unlit", new[] { "DepthForwardOnly", "MotionVectors", "ForwardOnly" } },
+        };
         private static readonly Dictionary<string, Shader> Loaded = new Dictionary<string, Shader>();
         internal readonly HashSet<string> Properties;
-        private Shader(string name, string[] properties) { this.name = name; Properties = new HashSet<string>(properties); }
+        internal readonly string[] Passes;
+        private Shader(string name, string[] properties) { this.name = name; Properties = new HashSet<string>(properties); Passes = KnownPasses.TryGetValue(name, out string[] passes) ? passes : new string[0]; }
+        /// <summary>-1 is every pass. Of one pass, only HDRP's forward passes write colour; depth and motion-vector passes do not.</summary>
+        internal bool WritesColor(int pass) => pass < 0 || (pass < Passes.Length && Passes[pass].StartsWith("Forward"));
         public bool isSupported => true;
         public static Shader Find(string name)
         {
@@ -41,6 +49,7 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader ?? throw new ArgumentNullException(nameof(shader)); name = ""; }
         public Material(Material source) { shader = source.shader; name = source.name; renderQueue = source.renderQueue; enableInstancing = source.enableInstancing; foreach (var kv in source._values) _values[kv.Key] = kv.Value; _keywords.UnionWith(source._keywords); foreach (var kv in source._tags) _tags[kv.Key] = kv.Value; }
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
+        public int FindPass(string passName) => shader != null ? Array.IndexOf(shader.Passes, passName) : -1;
         public void SetFloat(string property, float value) { if (HasProperty(property)) _values[property] = value; }
         public float GetFloat(string property) => _values.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetColor(string property, Color value) { if (HasProperty(property)) _values[property] = value; }
