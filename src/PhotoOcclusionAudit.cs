@@ -14,7 +14,6 @@ namespace ThreatDetectionComputer.PhotoPrototype
     internal static class PhotoOcclusionAudit
     {
         private const int CollisionMask = ~0x404020;
-        private const float Tolerance = 0.05f;
         private static readonly RaycastHit[] Hits = new RaycastHit[256];
 
         internal static string Check(PhotoCameraPlan plan, EnemyAI target, PhotoSceneGeometryCollector.Inventory inventory)
@@ -46,7 +45,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     if (c == null || c.transform.IsChildOf(target.transform) || c.GetComponentInParent<EnemyAI>() != null
                         || c.GetComponentInParent<PlayerControllerB>() != null) continue;
                     inventory.OccluderHitsChecked++;
-                    bool represented = Represented(Hits[i].point, inventory);
+                    bool represented = Represented(c, inventory);
                     audit.AppendLine("ray " + p + " hit=" + PhotoWorldRendererFilter.GetPath(c.transform) + " at " + Hits[i].point.ToString("F3")
                         + " distance=" + Hits[i].distance.ToString("F3") + " represented=" + represented);
                     if (!represented)
@@ -61,15 +60,17 @@ namespace ThreatDetectionComputer.PhotoPrototype
             return failure;
         }
 
-        /// <summary>A hit is represented when a selected surface's bounds, widened slightly, contain it.</summary>
-        private static bool Represented(Vector3 point, PhotoSceneGeometryCollector.Inventory inventory)
+        /// <summary>
+        /// A hit is represented when its collider's MeshRenderer, found as the collector finds it on
+        /// the collider or up to two ancestors, is a selected surface.
+        /// </summary>
+        private static bool Represented(Collider collider, PhotoSceneGeometryCollector.Inventory inventory)
         {
-            foreach (MeshRenderer surface in inventory.Surfaces)
+            Transform ancestor = collider.transform;
+            for (int depth = 0; depth < 3 && ancestor != null; depth++, ancestor = ancestor.parent)
             {
-                if (surface == null) continue;
-                Bounds bounds = surface.bounds;
-                bounds.Expand(Tolerance * 2f);
-                if (bounds.Contains(point)) return true;
+                MeshRenderer renderer = ancestor.GetComponent<MeshRenderer>();
+                if (renderer != null && inventory.Surfaces.Contains(renderer)) return true;
             }
             return false;
         }

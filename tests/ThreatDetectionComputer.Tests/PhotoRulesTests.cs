@@ -230,6 +230,10 @@ namespace ThreatDetectionComputer.Tests
             Bounds body = enemy.GetComponentInChildren<MeshRenderer>().bounds;
             var plan = new PhotoCameraPlan { Position = new Vector3(0f, 1.45f, -3f), LookAt = body.center, TargetBounds = body };
             var inventory = new PhotoSceneGeometryCollector.Inventory();
+            // A selected room mesh (its collider off) whose bounds hold the pillar does not stand in for the pillar's own proxy.
+            MeshRenderer room = scene.Box("Room", null, new Vector3(0f, 1.5f, 0f), new Vector3(8f, 3f, 8f));
+            room.GetComponent<BoxCollider>().enabled = false;
+            inventory.Surfaces.Add(room);
             Assert.StartsWith("OCCLUSION unrepresented occluder 'Pillar'", PhotoOcclusionAudit.Check(plan, enemy, inventory));
             Assert.Contains("FAIL OCCLUSION", inventory.OcclusionAudit);
             inventory.Surfaces.Add(pillar);
