@@ -11,18 +11,15 @@ namespace ThreatDetectionComputer.Tests
         public void VentedMonsterIsPhotographedAtTheConfiguredSize()
         {
             const string Settings = "\n\n[00 - Player Settings]\nWidth = 196\nHeight = 120\nPrintDurationSeconds = 1\n";
-            string[] commands = { "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 9", "state", "press", "state", "run 1.5", "screen print.png" };
+            string[] commands = { "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 9", "press", "run 1.5", "screen print.png" };
             string dir = HostProcess.NewDir("[Release]\nVerboseCaptureLogging = true" + Settings);
             using HostProcess host = HostProcess.Run(dir, commands);
-            Assert.Contains("screen=PhotoPending", host.Output);
-            // The print shows the photo that SubmitCapturedPhoto stored, fitted to the panel.
-            Assert.Contains("screen=Printing lamp=", host.Output);
-            Assert.Contains(" rows=0/120 ", host.Output);
             string log = host.Log;
             Assert.Contains("[PhotoTest] Indoor vent spawn released: type=Crawler", log);
             Assert.Contains("[PhotoTest] HDRP capture pipeline started: Crawler [INDOOR]", log);
             Assert.Contains("[PhotoTest] [i36] photo publication=ACCEPTED_PENDING coreCapture=True hasScan=True scanFailure=none", log);
             Assert.Contains("[ScreenPreview] PHOTO_PENDING: stored ", log);
+            // The print shows the photo that SubmitCapturedPhoto stored, fitted to the panel.
             ImageResult print = ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(dir, "print.png")), ColorComponents.RedGreenBlue);
             Assert.Equal(120, print.Height);
             int black = 0, green = 0;

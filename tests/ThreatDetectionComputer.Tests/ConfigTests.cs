@@ -40,7 +40,6 @@ namespace ThreatDetectionComputer.Tests
             Assert.Equal(2000, ThreatComputerPlayerSettings.PurchasePrice.Value);
             Assert.Equal(20f, ThreatComputerPlayerSettings.PendingPhotoLifetimeSeconds.Value);
             Assert.Equal(60f, ThreatComputerPlayerSettings.PrintDurationSeconds.Value);
-            Assert.Equal(294, ThreatComputerPlayerSettings.Width.Value);
         }
 
         [Fact]

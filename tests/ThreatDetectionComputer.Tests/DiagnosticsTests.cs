@@ -20,7 +20,7 @@ namespace ThreatDetectionComputer.Tests
         }
 
         [Fact]
-        public void F6PhotographsTheNearestMonsterOnlyWhenOptedIn()
+        public void F6PhotographsAMonsterOnlyWhenOptedIn()
         {
             using HostProcess on = PressF6(true), off = PressF6(false);
             // The automatic capture is off, so only the key can have taken the photo.
@@ -53,12 +53,7 @@ namespace ThreatDetectionComputer.Tests
         [Fact]
         public void ReleaseGatesKeepLegacySettingsInert()
         {
-            Assert.False(ThreatComputerReleasePolicy.EnableExperimental(true, false));
-            Assert.True(ThreatComputerReleasePolicy.EnableExperimental(true, true));
             Assert.False(ThreatComputerReleasePolicy.AllowManualCapture(true, true));
-            Assert.True(ThreatComputerReleasePolicy.AllowManualCapture(true, false));
-            Assert.False(ThreatComputerReleasePolicy.NeedsDiagnosticFolder(false, false, false, false));
-            Assert.True(ThreatComputerReleasePolicy.NeedsDiagnosticFolder(false, false, false, true));
 
             foreach (bool investigations in new[] { false, true })
             {

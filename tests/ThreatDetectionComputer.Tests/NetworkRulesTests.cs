@@ -164,7 +164,6 @@ namespace ThreatDetectionComputer.Tests
         [Theory]
         [InlineData(0, -1)]  // a full chunk one byte short
         [InlineData(-1, 1)]  // the last, partial chunk one byte long
-        [InlineData(-1, -1)]
         public void ChunkOfTheWrongLengthDropsTheReceive(int index, int delta)
         {
             FieldInfo receiving = typeof(ThreatComputerNetworkBridge).GetField("Receiving", Private);

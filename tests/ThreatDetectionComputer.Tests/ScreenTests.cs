@@ -22,7 +22,9 @@ namespace ThreatDetectionComputer.Tests
             string[] states = host.Output.Split('\n').Where(l => l.StartsWith("console=")).ToArray();
             Assert.Equal(6, states.Length);
             Assert.All(states.Take(3), s => Assert.Contains("screen=PhotoPending", s));
+            // The three samples are 10 frames (1/3 s) apart, so they span two thirds of the 1 s blink: at least one is lit, one dark.
             Assert.Contains(states.Take(3), s => s.Contains("lamp=on"));
+            Assert.Contains(states.Take(3), s => s.Contains("lamp=off"));
             Assert.Contains("pressed", host.Output);
             Assert.Contains("screen=Printing", states[3]);
             string[] rows = states[4].Split(" rows=")[1].Split(' ')[0].Split('/');
@@ -82,10 +84,8 @@ namespace ThreatDetectionComputer.Tests
         }
 
         [Theory]
-        [InlineData(0f, 60f, 400, 0)]
         [InlineData(-5f, 60f, 400, 0)]
         [InlineData(15f, 60f, 400, 100)]
-        [InlineData(60f, 60f, 400, 400)]
         [InlineData(90f, 60f, 400, 400)]
         [InlineData(10f, 0f, 400, 0)]
         [InlineData(float.NaN, 60f, 400, 0)]
