@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using ThreatDetectionComputer.PhotoPrototype;
 using Unity.Netcode;
@@ -190,15 +191,15 @@ namespace ThreatDetectionComputer.Tests
         }
 
         /// <summary>
-        /// The bridge as host: an attached, spawned console with its screen and hotspot, a pending photo,
-        /// client 1's player in the round, and the client welcomed with the host's epoch.
+        /// The bridge as host: the bought console, as the furniture code registers it, the game spawns it and
+        /// the furniture's Tick attaches it, with a pending photo, client 1's player in the round, and the client
+        /// welcomed with the host's epoch.
         /// </summary>
         private sealed class PrintScene : IDisposable
         {
-            private static readonly FieldInfo Attached = typeof(ThreatComputerShipFurniture).GetField("_attachedInstance", Private);
             private readonly Loopback _net = new Loopback(bridgeOnHost: true);
             private readonly List<byte[]> _results;
-            private readonly GameObject _console = new GameObject("Console"), _round = new GameObject("Round");
+            private readonly GameObject _round = new GameObject("Round");
             internal readonly PlayerControllerB Player = new GameObject("Player").AddComponent<PlayerControllerB>();
             internal readonly ulong Epoch, Furniture;
             internal readonly uint Photo;
@@ -207,20 +208,22 @@ namespace ThreatDetectionComputer.Tests
             {
                 try
                 {
-                    ScreenTests.StartPresenter();
-                    _console.AddComponent<PlaceableShipObject>();
-                    GameObject main = new GameObject("MainDisplay"), hotspot = new GameObject("MainScreenInteraction");
-                    foreach (GameObject child in new[] { main, hotspot, new GameObject("CircularDisplay") }) child.transform.SetParent(_console.transform);
-                    main.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit"));
-                    typeof(ThreatComputerScreenInteraction).GetField("_liveTrigger", Private).SetValue(null, hotspot.AddComponent<InteractTrigger>());
-                    _console.AddComponent<NetworkObject>().Spawn();
-                    Attached.SetValue(null, _console);
-                    ThreatComputerScreenPresenter.Attach(_console);
+                    ConfigFile config = ScreenTests.StartPresenter();
+                    // The game's layers, then the furniture registered once per process, as the plugin's start does.
+                    LayerMask.DefineLayer(9, "InteractableObject"); LayerMask.DefineLayer(26, "PlaceableShipObjects");
+                    if (!ThreatComputerShipFurniture.IsRegistered) ThreatComputerShipFurniture.Initialize(config, BepInEx.Logging.Logger.CreateLogSource("Tests"));
+                    StartOfRound round = _round.AddComponent<StartOfRound>();
+                    round.elevatorTransform = _round.transform;
+                    round.allPlayerScripts = new[] { Player };
+                    round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+                    round.unlockablesList.unlockables.Add((UnlockableItem)typeof(ThreatComputerShipFurniture).GetField("_definition", Private).GetValue(null));
+                    round.BuyShipUnlockable(0);
+                    EngineLoop.RunFrame(1f / 30f); // the furniture's Tick runs once a frame
+                    ThreatComputerShipFurniture.Tick();
                     Assert.True(ThreatComputerScreenPresenter.SubmitCapturedPhoto(NoisePng()));
                     (Photo, Furniture) = (ThreatComputerScreenPresenter.NetworkPendingPhotoId, ThreatComputerShipFurniture.AttachedNetworkId);
                     Player.actualClientId = 1;
-                    Player.transform.position = hotspot.transform.position + new Vector3(distance, 0f, 0f);
-                    _round.AddComponent<StartOfRound>().allPlayerScripts = new[] { Player };
+                    Player.transform.position = round.SpawnedShipUnlockables[0].GetComponentInChildren<InteractTrigger>().transform.position + new Vector3(distance, 0f, 0f);
                     List<byte[]> welcome = _net.Listen(_net.Client, "Welcome");
                     _results = _net.Listen(_net.Client, "PrintResult");
                     _net.Send(_net.Client, "Hello", C.EncodeHello());
@@ -244,9 +247,8 @@ namespace ThreatDetectionComputer.Tests
             public void Dispose()
             {
                 _net.Dispose();
-                ThreatComputerScreenInteraction.Detach(); ThreatComputerScreenPresenter.Detach(); ThreatComputerScreenPresenter.ResetSession();
-                Attached.SetValue(null, null);
-                foreach (GameObject o in new[] { _console, _round, Player.gameObject }) UnityEngine.Object.Destroy(o);
+                UnityEngine.Object.Destroy(_round); UnityEngine.Object.Destroy(Player.gameObject);
+                ThreatComputerShipFurniture.Tick(); // with the round gone, the furniture detaches and resets the presenter, sampler and waveform
             }
         }
 

@@ -37,13 +37,14 @@ namespace ThreatDetectionComputer.Tests
         private static readonly byte[] Photo = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "plugin", "Textures", "MainDisplay_Standby.png"));
 
         /// <summary>Player settings and the screen presenter started on a fresh config, as the plugin starts them.</summary>
-        internal static void StartPresenter()
+        internal static ConfigFile StartPresenter()
         {
             string path = Path.Combine(HostProcess.NewDir(), "screen.cfg");
             ConfigFile config = new ConfigFile(path, true);
             ManualLogSource log = Logger.CreateLogSource("Tests");
             ThreatComputerPlayerSettings.Initialize(config, log);
             ThreatComputerScreenPresenter.Initialize(config, log);
+            return config;
         }
 
         private static object State() => typeof(ThreatComputerScreenPresenter).GetField("_state", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
