@@ -28,10 +28,14 @@ namespace ThreatDetectionComputer.Tests
         internal string Log => File.ReadAllText(Path.Combine(BepInEx, "LogOutput.log"));
         internal string ConfigText => File.ReadAllText(Path.Combine(BepInEx, "config", "ThreatDetectionComputer.PhotoPrototype.cfg"));
 
+        /// <summary>This test run's folders, removed when the run ends; other runs have their own.</summary>
+        private static readonly string RunDir = Path.Combine(Path.GetTempPath(), "tdc-tests", Guid.NewGuid().ToString("N"));
+        static HostProcess() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(RunDir)) Directory.Delete(RunDir, true); };
+
         /// <summary>A fresh game folder, with an optional config file written before the start.</summary>
         internal static string NewDir(string config = null)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "tdc-tests", Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(RunDir, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             if (config != null) File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ThreatDetectionComputer.PhotoPrototype.cfg"), config);
             return dir;
