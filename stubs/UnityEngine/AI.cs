@@ -11,7 +11,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
         public bool hit { get; set; }
     }
 
@@ -39,7 +38,6 @@ namespace UnityEngine.AI
         public int agentTypeID { get; set; }
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, 0.1f, -1);
         public Vector3 nextPosition { get { return transform.position; } set { transform.position = value; } }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; return isOnNavMesh; }
     }
 
     public static class NavMesh
@@ -66,7 +64,7 @@ namespace UnityEngine.AI
                 float d = Vector3.Distance(p, sourcePosition);
                 if (d > maxDistance || d >= best) continue;
                 best = d;
-                hit = new NavMeshHit { position = p, distance = d, hit = true };
+                hit = new NavMeshHit { position = p, hit = true };
             }
             return hit.hit;
         }

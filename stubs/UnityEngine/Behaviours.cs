@@ -55,41 +55,26 @@ namespace UnityEngine
             c.Step(EngineLoop.Phase.Update);
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Done = true; Coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Coroutines.Where(c => c.Root == routine).ToArray()) StopCoroutine(c);
-        }
-        public void StopAllCoroutines() { foreach (Coroutine c in Coroutines.ToArray()) StopCoroutine(c); }
     }
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
 
     /// <summary>A running coroutine: a stack of nested IEnumerators, resumed by EngineLoop.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Root;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private EngineLoop.Phase _waitPhase = EngineLoop.Phase.Update;
         private int _resumeFrame;
-        private float _resumeTime;
-        private Coroutine _waitFor;
         internal bool Done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; Root = root; _stack.Push(root); _resumeFrame = -1; }
+        internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; _stack.Push(root); _resumeFrame = -1; }
 
         internal void Step(EngineLoop.Phase phase)
         {
             if (Done) return;
-            if (_waitFor != null) { if (!_waitFor.Done) return; _waitFor = null; }
-            if (phase != _waitPhase || Time.frameCount < _resumeFrame || Time.time < _resumeTime) return;
+            if (phase != _waitPhase || Time.frameCount < _resumeFrame) return;
             while (_stack.Count > 0)
             {
                 IEnumerator top = _stack.Peek();
@@ -99,7 +84,6 @@ namespace UnityEngine
                 if (!more) { _stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
-                _resumeTime = 0f;
                 if (y is WaitForEndOfFrame)
                 {
                     _waitPhase = EngineLoop.Phase.EndOfFrame;
@@ -109,8 +93,6 @@ namespace UnityEngine
                 {
                     _waitPhase = EngineLoop.Phase.Update;
                     _resumeFrame = Time.frameCount + 1;
-                    if (y is WaitForSeconds w) _resumeTime = Time.time + w.Seconds;
-                    if (y is Coroutine other) _waitFor = other;
                 }
                 return;
             }
@@ -174,7 +156,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
@@ -193,8 +174,6 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Events.UnityAction onBeforeRender;
         public static bool isFocused => true;
-        public static string version => "stand-in";
-        public static string unityVersion => "2022.3.9f1";
         internal static void RaiseLog(string text, string stack, LogType type) => logMessageReceivedThreaded?.Invoke(text, stack, type);
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
         /// <summary>Stand-in only: the host calls this when it quits, so quitting handlers run.</summary>
@@ -207,21 +186,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke() { foreach (UnityAction a in _listeners.ToArray()) a(); }
-    }
-
     public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in _listeners.ToArray()) a(arg); }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         private static readonly string[] Names = new string[32];
         static LayerMask() { Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI"; }
         public int value { get; set; }
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int mask) => new LayerMask { value = mask };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
@@ -27,7 +26,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -35,7 +33,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public sealed class BoxCollider : Collider
@@ -55,17 +52,10 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-    }
+    public sealed class Rigidbody : Component { }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
-
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers) =>
             Object.ActiveInstances(typeof(Collider)).Cast<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
@@ -83,8 +73,6 @@ namespace UnityEngine
             }
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
@@ -97,16 +85,12 @@ namespace UnityEngine
             hitInfo = all.OrderBy(h => h.distance).FirstOrDefault();
             return all.Length > 0;
         }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray(), results);
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(Candidates(layerMask, queryTriggerInteraction).Where(c => SegmentSqrDistance(c.bounds, point0, point1) <= radius * radius).ToArray(), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) =>
-            Candidates(layerMask, q).Where(c => c.bounds.Intersects(new Bounds(center, halfExtents * 2f))).ToArray();
 
         private static int Fill<T>(T[] found, T[] results)
         {
