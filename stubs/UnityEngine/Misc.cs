@@ -69,7 +69,6 @@ namespace UnityEngine
         /// <summary>No Unity bundle can be read here: like a bad file, it returns null.</summary>
         public static AssetBundle LoadFromFile(string path) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     public static class ImageConversion
@@ -91,7 +90,6 @@ namespace UnityEngine
                 }
             return true;
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
@@ -166,7 +164,6 @@ namespace UnityEngine.InputSystem
         public KeyControl f7Key { get; } = new KeyControl(KeyCode.F7);
         public KeyControl oKey { get; } = new KeyControl(KeyCode.O);
         public KeyControl pKey { get; } = new KeyControl(KeyCode.P);
-        public KeyControl eKey { get; } = new KeyControl(KeyCode.E);
     }
 }
 
@@ -202,7 +199,7 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
 
-    public sealed class UnityWebRequestAsyncOperation { public bool isDone => true; }
+    public sealed class UnityWebRequestAsyncOperation { }
 
     public static class UnityWebRequestMultimedia
     {
@@ -275,7 +272,6 @@ namespace Unity.Profiling
     {
         public ProfilerCategory Category { get; internal set; }
         public string Name { get; internal set; }
-        public ProfilerMarkerDataUnit UnitType { get; internal set; }
     }
 
     /// <summary>There is no profiler here: every recorder is invalid.</summary>

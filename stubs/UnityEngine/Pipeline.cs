@@ -40,7 +40,6 @@ namespace UnityEngine.Rendering
     public class CommandBuffer : IDisposable
     {
         internal Rasterizer Target;
-        public string name { get; set; } = "";
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass)
         {
             if (Target == null) throw new InvalidOperationException("CommandBuffer has no render target outside a render.");
@@ -50,7 +49,6 @@ namespace UnityEngine.Rendering
             Target.DrawMesh(renderer.transform.localToWorldMatrix, mesh, submeshIndex, material.FlatColor);
         }
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => DrawRenderer(renderer, material, submeshIndex, -1);
-        public void Clear() { }
         public void Dispose() { }
     }
 
@@ -64,16 +62,10 @@ namespace UnityEngine.Rendering.HighDefinition
 {
     public enum CustomPassInjectionPoint { BeforeRendering = 0, AfterOpaqueDepthAndNormal = 5, BeforeTransparent = 1, BeforePreRefraction = 4, BeforePostProcess = 2, AfterPostProcess = 3, AfterOpaqueColor = 6 }
 
-    public sealed class HDCamera
-    {
-        public Camera camera { get; internal set; }
-    }
-
     public struct CustomPassContext
     {
         public ScriptableRenderContext renderContext;
         public CommandBuffer cmd;
-        public HDCamera hdCamera;
         public RTHandle cameraColorBuffer;
         public RTHandle cameraDepthBuffer;
     }
@@ -109,9 +101,9 @@ namespace UnityEngine.Rendering.HighDefinition
             foreach (CustomPassVolume volume in Enabled.ToArray().OrderBy(v => v.priority))
             {
                 if (volume.targetCamera != null ? volume.targetCamera != camera : !volume.isGlobal) continue;
-                CommandBuffer cmd = new CommandBuffer { name = "CustomPass", Target = raster };
+                CommandBuffer cmd = new CommandBuffer { Target = raster };
                 RTHandle color = new RTHandle { rt = camera.targetTexture };
-                CustomPassContext ctx = new CustomPassContext { cmd = cmd, hdCamera = new HDCamera { camera = camera }, cameraColorBuffer = color, cameraDepthBuffer = color };
+                CustomPassContext ctx = new CustomPassContext { cmd = cmd, cameraColorBuffer = color, cameraDepthBuffer = color };
                 foreach (CustomPass pass in volume.customPasses.ToArray())
                 {
                     if (pass == null || !pass.enabled) continue;

@@ -61,7 +61,6 @@ namespace UnityEngine
         private readonly HashSet<string> _keywords = new HashSet<string>();
         private readonly Dictionary<string, string> _tags = new Dictionary<string, string>();
         public bool enableInstancing { get; set; }
-        public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) { _tags[tag] = value; }
@@ -85,7 +84,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     /// <summary>Pixels are stored row by row from the bottom-left, as in Unity.</summary>
@@ -112,7 +110,6 @@ namespace UnityEngine
                 return _white;
             }
         }
-        public bool isReadable => true;
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
         public void SetPixels32(Color32[] colors)
         {
@@ -126,11 +123,6 @@ namespace UnityEngine
                 throw new ArgumentException("Block is outside the texture or the array is too small");
             for (int row = 0; row < blockHeight; row++) Array.Copy(colors, row * blockWidth, Pixels, (y + row) * width + x, blockWidth);
         }
-        public Color GetPixel(int x, int y) => Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = color; }
-        public Color[] GetPixels() => Pixels.Select(p => (Color)p).ToArray();
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; Pixels = new Color32[w * h]; return true; }
 
@@ -150,7 +142,6 @@ namespace UnityEngine
                     Pixels[dy * width + dx] = c;
                 }
         }
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
     }
 
     public sealed class RenderTexture : Texture
@@ -162,12 +153,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
@@ -181,7 +166,6 @@ namespace UnityEngine
             _created = true;
         }
         public bool Create() { if (!_created) Allocate(); return true; }
-        public bool IsCreated() => _created;
         public void Release() { _created = false; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -192,8 +176,6 @@ namespace UnityEngine
             }
             return new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
         }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static void ReleaseTemporary(RenderTexture temp)
         {
             if (!temp) return;
@@ -216,7 +198,6 @@ namespace UnityEngine
             RenderTexture rt = RenderTexture.active;
             if (rt != null) rt.Clear(clearDepth, clearColor, backgroundColor);
         }
-        public static void Flush() { }
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
@@ -245,9 +226,7 @@ namespace UnityEngine
             set { while (_submeshes.Count < value) _submeshes.Add(new int[0]); while (_submeshes.Count > value && value > 0) _submeshes.RemoveAt(_submeshes.Count - 1); }
         }
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         internal int[] SubmeshRaw(int submesh) => _submeshes[submesh];
-        public void SetTriangles(int[] tris, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _submeshes[submesh] = (int[])tris.Clone(); }
         public MeshTopology GetTopology(int submesh) { if (submesh < 0 || submesh >= _submeshes.Count) throw new IndexOutOfRangeException(); return MeshTopology.Triangles; }
         public uint GetIndexCount(int submesh) => (uint)_submeshes[submesh].Length;
         public void RecalculateBounds()
@@ -257,19 +236,6 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[_vertices.Length];
-            foreach (int[] tris in _submeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    Vector3 fn = Vector3.Cross(_vertices[tris[i + 1]] - _vertices[tris[i]], _vertices[tris[i + 2]] - _vertices[tris[i]]);
-                    n[tris[i]] += fn; n[tris[i + 1]] += fn; n[tris[i + 2]] += fn;
-                }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
-        public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
         internal override Object CloneShallow()
         {
             Mesh m = new Mesh { name = name, _vertices = (Vector3[])_vertices.Clone(), normals = (Vector3[])normals.Clone(), uv = (Vector2[])uv.Clone(), bounds = bounds, indexFormat = indexFormat, isReadable = isReadable };
@@ -281,7 +247,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -294,22 +259,8 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public bool isVisible => _enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Material sharedMaterial { get { return _materials.Length > 0 ? _materials[0] : null; } set { if (_materials.Length == 0) _materials = new Material[1]; else _materials = (Material[])_materials.Clone(); _materials[0] = value; } }
         public Material[] sharedMaterials { get { return (Material[])_materials.Clone(); } set { _materials = (Material[])(value ?? new Material[0]).Clone(); } }
-        public Material material
-        {
-            get
-            {
-                Material m = sharedMaterial;
-                if (m == null || m.name.EndsWith(" (Instance)")) return m;
-                Material copy = new Material(m) { name = m.name + " (Instance)" };
-                sharedMaterial = copy;
-                return copy;
-            }
-            set { sharedMaterial = value; }
-        }
-        public virtual Bounds localBounds => default;
         public virtual Bounds bounds => default;
         internal virtual Mesh RenderMesh => null;
 
@@ -327,7 +278,6 @@ namespace UnityEngine
     public sealed class MeshRenderer : Renderer
     {
         internal override Mesh RenderMesh => GetComponent<MeshFilter>()?.sharedMesh;
-        public override Bounds localBounds => RenderMesh != null ? RenderMesh.bounds : default;
         public override Bounds bounds => RenderMesh != null ? WorldBounds(RenderMesh.bounds) : new Bounds(transform.position, Vector3.zero);
     }
 
@@ -337,24 +287,18 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         internal override Mesh RenderMesh => sharedMesh;
-        public override Bounds localBounds => sharedMesh != null ? sharedMesh.bounds : default;
+        public Bounds localBounds => sharedMesh != null ? sharedMesh.bounds : default;
         public override Bounds bounds => sharedMesh != null ? WorldBounds(sharedMesh.bounds) : new Bounds(transform.position, Vector3.zero);
     }
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
     }
 
     public sealed class LODGroup : Component
     {
-        private LOD[] _lods = new LOD[0];
-        public bool enabled { get; set; } = true;
-        public int lodCount => _lods.Length;
-        public LOD[] GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) { _lods = (LOD[])lods.Clone(); }
+        public LOD[] GetLODs() => new LOD[0];
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
@@ -368,7 +312,6 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float bounceIntensity { get; set; } = 1f;
         public LightShadows shadows { get; set; }
-        public int cullingMask { get; set; } = -1;
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -384,7 +327,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float depth { get; set; }
         public bool allowHDR { get; set; } = true;
@@ -394,7 +336,6 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
         public float aspect { get { return _aspect ?? pixelWidth / (float)pixelHeight; } set { _aspect = value; } }
-        public void ResetAspect() { _aspect = null; }
         /// <summary>Unity's view space: x right, y up, looking down -z.</summary>
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
 
@@ -415,12 +356,6 @@ namespace UnityEngine
             float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             Vector3 local = new Vector3((pos.x * 2f - 1f) * t * aspect, (pos.y * 2f - 1f) * t, 1f);
             return new Ray(transform.position, transform.rotation * local);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 world)
-        {
-            Vector3 p = Quaternion.Inverse(transform.rotation) * (world - transform.position);
-            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return new Vector3(p.x / (p.z * t * aspect) * 0.5f + 0.5f, p.y / (p.z * t) * 0.5f + 0.5f, p.z);
         }
 
         /// <summary>Clears the target, draws the renderers on the culling mask, then runs the bound custom passes.</summary>
