@@ -78,7 +78,6 @@ namespace ThreatComputerHost
                 body.transform.position = new Vector3(i * 0.6f, 0f, -2.2f);
                 PlayerControllerB player = body.AddComponent<PlayerControllerB>();
                 body.AddComponent<NetworkObject>();
-                player.playerClientId = (ulong)i;
                 player.isPlayerControlled = i == 0;
                 GameObject eye = new GameObject("PlayerEye");
                 eye.transform.SetParent(body.transform, false);

@@ -22,7 +22,6 @@ public class UnlockableItem
     public bool hasBeenMoved;
     public Vector3 placedPosition;
     public Vector3 placedRotation;
-    public TerminalNode shopSelectionNode;
 }
 
 public class UnlockablesList : ScriptableObject
@@ -136,7 +135,6 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong actualClientId;
-        public ulong playerClientId;
         public bool isPlayerDead;
         public bool isPlayerControlled = true;
         public Camera gameplayCamera;

@@ -29,14 +29,12 @@ public class CompatibleNoun
 {
     public TerminalKeyword noun;
     public TerminalNode result;
-    public CompatibleNoun() { }
     public CompatibleNoun(TerminalKeyword noun, TerminalNode result) { this.noun = noun; this.result = result; }
 }
 
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
-    public List<TerminalNode> terminalNodes = new List<TerminalNode>();
     public List<TerminalNode> specialNodes = new List<TerminalNode>();
 }
 

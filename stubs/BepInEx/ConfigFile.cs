@@ -32,10 +32,6 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (_lock) return _entries[key]; } }
-
-        public bool ContainsKey(ConfigDefinition key) { lock (_lock) return _entries.ContainsKey(key); }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 

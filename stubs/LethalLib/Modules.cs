@@ -11,7 +11,6 @@ namespace LethalLib.Modules
 
     public static class NetworkPrefabs
     {
-        internal static readonly List<GameObject> Pending = new List<GameObject>();
         private static GameObject _container;
 
         /// <summary>
@@ -30,7 +29,6 @@ namespace LethalLib.Modules
 
         public static void RegisterNetworkPrefab(GameObject prefab)
         {
-            Pending.Add(prefab);
             if (NetworkManager.Singleton != null) NetworkManager.Singleton.AddNetworkPrefab(prefab);
         }
     }
@@ -55,7 +53,6 @@ namespace LethalLib.Modules
         internal sealed class Registered
         {
             internal UnlockableItem Item;
-            internal StoreType Store;
             internal TerminalNode BuyNode1, BuyNode2, InfoNode;
             internal int Price;
         }
@@ -63,7 +60,7 @@ namespace LethalLib.Modules
 
         public static void RegisterUnlockable(UnlockableItem unlockable, StoreType storeType, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1)
         {
-            All.Add(new Registered { Item = unlockable, Store = storeType, BuyNode1 = buyNode1, BuyNode2 = buyNode2, InfoNode = itemInfo, Price = price });
+            All.Add(new Registered { Item = unlockable, BuyNode1 = buyNode1, BuyNode2 = buyNode2, InfoNode = itemInfo, Price = price });
         }
 
         /// <summary>
@@ -94,7 +91,6 @@ namespace LethalLib.Modules
                 request.isConfirmationNode = true; request.shipUnlockableID = index; request.itemCost = r.Price; request.clearPreviousText = true;
                 TerminalNode cancelled = terminal.terminalNodes.specialNodes.FirstOrDefault(n => n.name == "Cancelled");
                 request.terminalOptions = new[] { new CompatibleNoun(confirm, bought), new CompatibleNoun(deny, cancelled) };
-                r.Item.shopSelectionNode = request;
                 TerminalKeyword keyword = TerminalUtils.CreateTerminalKeyword(word, defaultVerb: buy);
                 terminal.terminalNodes.allKeywords = terminal.terminalNodes.allKeywords.Append(keyword).ToArray();
                 buy.compatibleNouns = buy.compatibleNouns.Append(new CompatibleNoun(keyword, request)).ToArray();

@@ -11,13 +11,11 @@ namespace Unity.Netcode
     public struct NetworkTime
     {
         public double Time { get; }
-        public float TimeAsFloat => (float)Time;
         public NetworkTime(double time) { Time = time; }
     }
 
     public sealed class NetworkClient
     {
-        public ulong ClientId { get; internal set; }
         public NetworkObject PlayerObject { get; set; }
     }
 
@@ -60,7 +58,7 @@ namespace Unity.Netcode
             if (port > 0 && !Listen(port)) return false;
             IsServer = true; IsClient = true; IsListening = true; IsConnectedClient = true; LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
-            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+            ConnectedClients[ServerClientId] = new NetworkClient();
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
@@ -108,7 +106,6 @@ namespace Unity.Netcode
         /// <summary>The registered prefab this object is (a clone of); null for an object placed in the scene.</summary>
         internal string PrefabName;
         public void Spawn(bool destroyWithScene = false) => NetworkManager.Singleton.SpawnObject(this, NetworkManager.ServerClientId);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => NetworkManager.Singleton.SpawnObject(this, clientId);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) { IsPlayerObject = true; NetworkManager.Singleton.SpawnObject(this, clientId); }
         public void Despawn(bool destroy = true) { NetworkManager.Singleton?.DespawnObject(this, destroy); if (destroy) Destroy(gameObject); }
         /// <summary>Destroying a spawned object despawns it (on the host, for everyone).</summary>
@@ -120,12 +117,7 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
     }
 
     /// <summary>Named messages: handlers are looked up by name on the receiving side.</summary>
@@ -163,9 +155,6 @@ namespace Unity.Netcode
         {
             _buffer = new byte[Math.Max(size, 0)]; _length = 0; _maxSize = Math.Max(maxSize, size);
         }
-        public int Length => _length;
-        public int Capacity => _buffer.Length;
-        public int MaxCapacity => _maxSize;
         public void WriteByteSafe(byte value)
         {
             if (_length == _buffer.Length)

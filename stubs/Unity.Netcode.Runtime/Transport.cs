@@ -94,7 +94,7 @@ namespace Unity.Netcode
         {
             link.ClientId = _nextClientId++;
             _links[link.ClientId] = link;
-            ConnectedClients[link.ClientId] = new NetworkClient { ClientId = link.ClientId };
+            ConnectedClients[link.ClientId] = new NetworkClient();
             foreach (NetworkObject obj in Spawned.Values.ToArray()) SendSpawn(link, obj);
             Send(link, Kind.Connected, w => { w.Write(link.ClientId); w.Write(ServerTime.Time); });
             OnClientConnectedCallback?.Invoke(link.ClientId);
@@ -130,7 +130,7 @@ namespace Unity.Netcode
                         LocalClientId = r.ReadUInt64();
                         _serverClockOffset = r.ReadDouble() - Time.realtimeSinceStartupAsDouble;
                         IsConnectedClient = true;
-                        ConnectedClients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
+                        ConnectedClients[LocalClientId] = new NetworkClient();
                         OnClientConnectedCallback?.Invoke(LocalClientId);
                         break;
                     case Kind.Spawn when link.ToHost:
