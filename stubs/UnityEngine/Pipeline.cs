@@ -48,7 +48,6 @@ namespace UnityEngine.Rendering
             if (mesh == null || submeshIndex < 0 || submeshIndex >= mesh.subMeshCount) return;
             Target.DrawMesh(renderer.transform.localToWorldMatrix, mesh, submeshIndex, material.FlatColor);
         }
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => DrawRenderer(renderer, material, submeshIndex, -1);
         public void Dispose() { }
     }
 
