@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -42,7 +41,7 @@ namespace ThreatDetectionComputer.Tests
                 "store", "unstore", "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 8",
                 "build", "run 0.3", "state", "run 0.3", "state", "run 0.3", "state", "press", "place 1.5 -0.5", "run 0.3", "state", "run 0.3", "state",
                 "screen moved.png", "press", "build", "run 0.1", "place 0 -0.5", "run 0.1", "press", "run 3", "store", "run 5", "unstore", "run 0.1", "state");
-            string[] states = host.Output.Split('\n').Where(l => l.StartsWith("console=")).ToArray();
+            string[] states = host.States;
             Assert.Contains("no console to store", host.Output);
             Assert.Contains("nothing stored", host.Output);
             Assert.All(states.Take(3), s => Assert.Contains("screen=PhotoPending lamp=off", s));
@@ -57,9 +56,8 @@ namespace ThreatDetectionComputer.Tests
             Assert.Contains("[i41 Lifecycle] Furniture detached/stored: networkId=0 state=2 printingPhoto=1", log);
             Assert.Contains("[i41 Lifecycle] Furniture deployed/reattached: networkId=4 state=2 printingPhoto=1", log);
             // Stored 3 s into a 12 s print and back 5 s later: the reveal is past half, not restarted.
-            string[] rows = states[5].Split(" rows=")[1].Split(' ')[0].Split('/');
             Assert.Contains("screen=Printing", states[5]);
-            Assert.InRange(float.Parse(rows[0], CultureInfo.InvariantCulture) / float.Parse(rows[1], CultureInfo.InvariantCulture), 0.6f, 0.9f);
+            Assert.InRange(HostProcess.Revealed(states[5]), 0.6f, 0.9f);
         }
 
         [Theory]

@@ -1,7 +1,9 @@
 // Runs the host program as a child process, the way a player starts it, and collects what it prints.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -68,6 +70,16 @@ namespace ThreatDetectionComputer.Tests
             Send("quit");
             if (!_process.WaitForExit(seconds * 1000)) { _process.Kill(true); throw new TimeoutException("host did not quit:\n" + Output); }
             _process.WaitForExit();
+        }
+
+        /// <summary>The lines the `state` command printed, in order.</summary>
+        internal string[] States => Output.Split('\n').Where(l => l.StartsWith("console=")).ToArray();
+
+        /// <summary>The share of the print's rows revealed in a `state` line.</summary>
+        internal static float Revealed(string state)
+        {
+            string[] rows = state.Split(" rows=")[1].Split(' ')[0].Split('/');
+            return float.Parse(rows[0], CultureInfo.InvariantCulture) / float.Parse(rows[1], CultureInfo.InvariantCulture);
         }
 
         /// <summary>The last line the host printed that starts with the prefix.</summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -19,7 +18,7 @@ namespace ThreatDetectionComputer.Tests
             using HostProcess host = HostProcess.Run(HostProcess.NewDir("[00 - Player Settings]\nPrintDurationSeconds = 4\n"),
                 "type buy threat-computer", "type confirm", "run 1", "land", "vent 0", "run 9",
                 "state", "run 0.35", "state", "run 0.35", "state", "press", "state", "run 2", "state", "run 2.5", "state");
-            string[] states = host.Output.Split('\n').Where(l => l.StartsWith("console=")).ToArray();
+            string[] states = host.States;
             Assert.Equal(6, states.Length);
             Assert.All(states.Take(3), s => Assert.Contains("screen=PhotoPending", s));
             // The three samples are 10 frames (1/3 s) apart, so they span two thirds of the 1 s blink: at least one is lit, one dark.
@@ -27,9 +26,7 @@ namespace ThreatDetectionComputer.Tests
             Assert.Contains(states.Take(3), s => s.Contains("lamp=off"));
             Assert.Contains("pressed", host.Output);
             Assert.Contains("screen=Printing", states[3]);
-            string[] rows = states[4].Split(" rows=")[1].Split(' ')[0].Split('/');
-            float revealed = float.Parse(rows[0], CultureInfo.InvariantCulture) / float.Parse(rows[1], CultureInfo.InvariantCulture);
-            Assert.InRange(revealed, 0.35f, 0.65f);
+            Assert.InRange(HostProcess.Revealed(states[4]), 0.35f, 0.65f);
             Assert.Contains("screen=PhotoDisplayed lamp=off", states[5]);
             Assert.Contains("[ScreenPreview] PRINTING started by main-screen E", host.Log);
         }
