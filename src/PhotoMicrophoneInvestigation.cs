@@ -267,7 +267,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         internal static List<AudioEvent> Snapshot(long fromTick, long toTick)
         { List<AudioEvent> r = new List<AudioEvent>(128); if (!_enabled || _ring.Length == 0) return r; lock (EventLock) { int s = (_head - _count + _ring.Length) % _ring.Length; for (int i = 0; i < _count; i++) { AudioEvent e = _ring[(s + i) % _ring.Length]; if (e.Tick >= fromTick && e.Tick <= toTick) r.Add(e); } } return r; }
 
-        private static void FlushAsync()
+        private static void FlushAsync(bool waitForWrite = false)
         {
             if (string.IsNullOrEmpty(_path) || !_enabled) return;
             int changes = Volatile.Read(ref _changes);
@@ -281,7 +281,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             string target = _path;
             try
             {
-                Task.Run(() =>
+                Task write = Task.Run(() =>
                 {
                     try
                     {
@@ -300,10 +300,13 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     }
                     catch { Interlocked.Increment(ref _writeFailures); }
                 });
+                // On quit the write is waited for, because the exiting process would cut a
+                // background write short.
+                if (waitForWrite) write.Wait();
             }
             catch { Interlocked.Increment(ref _writeFailures); }
         }
-        private static void OnApplicationQuitting() { FlushAsync(); }
+        private static void OnApplicationQuitting() { FlushAsync(true); }
         internal static void RoundExit() { FlushAsync(); }
     }
 }

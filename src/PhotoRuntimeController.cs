@@ -1404,7 +1404,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                                 _diagnosticPixelStep.Value,
                                 _enablePerspectiveBase.Value,
                                 _meshRasterTriangleBudget.Value,
-                                _deferCpuProcessing.Value,
+                                _deferCpuProcessing.Value && !ResearchMode,
                                 _silhouetteAwarePhysics.Value && !ResearchMode,
                                 _reuseTemporarySceneGeometry.Value && !ResearchMode,
                                 new PhotoDistanceToneSettings(

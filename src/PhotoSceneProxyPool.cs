@@ -69,7 +69,15 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 lease.GameObject.layer = layer;
                 return lease;
             }
-            // Capacity counts every owned proxy, leased or idle. At the limit, callers get null.
+            // Capacity counts every owned proxy, leased or idle. A leased proxy destroyed before its
+            // release (with its parent, say) is never released, so its slot is freed here. At the
+            // limit, callers get null.
+            if (Owned.Count >= _maximum)
+            {
+                List<int> lost = new List<int>();
+                foreach (Lease owned in Owned.Values) if (owned.GameObject == null) lost.Add(owned.InstanceId);
+                foreach (int id in lost) Owned.Remove(id);
+            }
             if (Owned.Count >= _maximum) return null;
 
             GameObject raw = null;

@@ -171,6 +171,20 @@ namespace ThreatDetectionComputer.Tests
         }
 
         [Fact]
+        public void ProxyPoolFreesTheSlotsOfProxiesDestroyedWhileLeasedButNoOthers()
+        {
+            PhotoSceneProxyPool.Configure(true, 64);
+            try
+            {
+                // Half the leased proxies go with their parent (scene unload) and are never released.
+                for (int i = 0; i < 64; i++) { GameObject proxy = PhotoSceneProxyPool.Acquire(RoomLayer, out _).GameObject; if (i % 2 == 0) UnityEngine.Object.Destroy(proxy); }
+                for (int i = 0; i < 32; i++) Assert.NotNull(PhotoSceneProxyPool.Acquire(RoomLayer, out _));
+                Assert.Null(PhotoSceneProxyPool.Acquire(RoomLayer, out _));
+            }
+            finally { PhotoSceneProxyPool.Configure(false, 400); }
+        }
+
+        [Fact]
         public void EdgesMarkTheNearSideOfADepthStepAndANormalCreaseButNotFlatAreasOrTheMonster()
         {
             PhotoStructuralEdgeResult Edges(int size, Func<int, int, bool> monster)
