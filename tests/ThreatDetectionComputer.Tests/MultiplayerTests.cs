@@ -31,8 +31,9 @@ namespace ThreatDetectionComputer.Tests
             Assert.True(client.WaitFor("screen=PhotoPending", 30), client.Output);
             client.Send("press", "run 2", "state");
             host.Send("run 3", "state");
-            host.Quit();
+            // The client leaves first: a client whose host has gone quits by itself.
             client.Quit();
+            host.Quit();
             Assert.Contains("WELCOME accepted; host epoch=", client.Log);
             Assert.Contains("[i41 Net] PRINT REQUEST accepted: sender=1 photo=1", host.Log);
             Assert.Contains("PRINT RESULT from host: photo=1 outcome=Accepted", client.Log);
