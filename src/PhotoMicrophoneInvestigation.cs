@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace ThreatDetectionComputer.PhotoPrototype
 {
-    /// <summary>i33: passive, default-on audio-device observation. Existing Debug timings learned that small IL-to-native hooks can be too invasive; these are explicit, optional method timings.</summary>
+    /// <summary>Passive, default-on audio-device observation. Existing Debug timings learned that small IL-to-native hooks can be too invasive; these are explicit, optional method timings.</summary>
     internal static class PhotoMicrophoneInvestigation
     {
         internal struct AudioEvent
