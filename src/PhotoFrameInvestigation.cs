@@ -505,14 +505,14 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 sb.AppendLine();
                 sb.AppendLine("=== i33 microphone/Dissonance events (managed-time measurements) ===");
                 sb.AppendLine("relativeMs,position,frame,captureId,managedThreadId,osThreadId,kind,durationMs,detail");
-                foreach (PhotoMicrophoneInvestigation.AudioEvent event33 in microphone)
+                foreach (PhotoMicrophoneInvestigation.AudioEvent audioEvent in microphone)
                 {
-                    sb.Append(Milliseconds(event33.Tick - window.GapStart).ToString("F3", Inv)).Append(',')
-                      .Append(event33.Tick < window.GapStart ? "BEFORE" : event33.Tick > window.GapEnd ? "AFTER" : "DURING").Append(',')
-                      .Append(event33.Frame).Append(',').Append(event33.CaptureId).Append(',')
-                      .Append(event33.ManagedThreadId).Append(',').Append(event33.OsThreadId).Append(',')
-                      .Append(event33.Kind).Append(',').Append(event33.DurationMs.ToString("F3", Inv)).Append(',')
-                      .Append('"').Append((event33.Detail ?? "").Replace("\"", "\"\"").Replace('\r', ' ').Replace('\n', ' ')).Append('"').AppendLine();
+                    sb.Append(Milliseconds(audioEvent.Tick - window.GapStart).ToString("F3", Inv)).Append(',')
+                      .Append(audioEvent.Tick < window.GapStart ? "BEFORE" : audioEvent.Tick > window.GapEnd ? "AFTER" : "DURING").Append(',')
+                      .Append(audioEvent.Frame).Append(',').Append(audioEvent.CaptureId).Append(',')
+                      .Append(audioEvent.ManagedThreadId).Append(',').Append(audioEvent.OsThreadId).Append(',')
+                      .Append(audioEvent.Kind).Append(',').Append(audioEvent.DurationMs.ToString("F3", Inv)).Append(',')
+                      .Append('"').Append((audioEvent.Detail ?? "").Replace("\"", "\"\"").Replace('\r', ' ').Replace('\n', ' ')).Append('"').AppendLine();
                 }
                 sb.AppendLine("Note: ENTER without EXIT inside the report window can mean the method was still blocked or the hook was incomplete.");
                 sb.AppendLine("No microphone events does NOT prove the native audio path was inactive: native-only Unity methods cannot necessarily be patched.");
