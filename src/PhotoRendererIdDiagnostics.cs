@@ -130,10 +130,10 @@ namespace ThreatDetectionComputer.PhotoPrototype
             if (material.HasProperty("_SurfaceType")) material.SetFloat("_SurfaceType", 0f);
             if (material.HasProperty("_AlphaCutoffEnable")) material.SetFloat("_AlphaCutoffEnable", 0f);
             if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 1f);
-            // 4 is LessEqual, so only the frontmost surface writes its ID. Culling off and
+            // With LessEqual only the frontmost surface writes its ID. Culling off and
             // double-sided keep back faces from leaving holes.
-            if (material.HasProperty("_ZTest")) material.SetFloat("_ZTest", 4f);
-            if (material.HasProperty("_CullMode")) material.SetFloat("_CullMode", 0f);
+            if (material.HasProperty("_ZTest")) material.SetFloat("_ZTest", (float)UnityEngine.Rendering.CompareFunction.LessEqual);
+            if (material.HasProperty("_CullMode")) material.SetFloat("_CullMode", (float)UnityEngine.Rendering.CullMode.Off);
             if (material.HasProperty("_DoubleSidedEnable")) material.SetFloat("_DoubleSidedEnable", 1f);
             return material;
         }
