@@ -7,7 +7,7 @@ using Unity.Netcode;
 using UnityEngine;
 
 namespace ThreatDetectionComputer.PhotoPrototype {
-    // i39: host-authoritative multiplayer foundation. The host validates/captures
+    // Host-authoritative multiplayer foundation. The host validates/captures
     // photos and transmits checksummed PNG bytes plus authoritative replacement
     // state; clients only display snapshots and request missing bytes.
     internal static class ThreatComputerNetworkBridge {
@@ -19,8 +19,8 @@ namespace ThreatDetectionComputer.PhotoPrototype {
         private const string PhotoBeginName = Prefix + "PhotoBegin";
         private const string PhotoChunkName = Prefix + "PhotoChunk";
         private const string PhotoAckName = Prefix + "PhotoAck";
-        private const string PrintRequestName = Prefix + "PrintRequest";   // i41
-        private const string PrintResultName = Prefix + "PrintResult";     // i41
+        private const string PrintRequestName = Prefix + "PrintRequest";
+        private const string PrintResultName = Prefix + "PrintResult";
 
         private const float RetryHelloSeconds = 3f;
         private const float HostHeartbeatSeconds = 2.5f;
@@ -43,7 +43,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
         private static readonly Dictionary<ulong, float> LastHello = new Dictionary<ulong, float>();
         private static readonly Dictionary<ulong, float> LastPhotoRequest = new Dictionary<ulong, float>();
         private static readonly Dictionary<ulong, uint> LastPhotoRequestId = new Dictionary<ulong, uint>();
-        private static readonly Dictionary<ulong, float> LastPrintRequest = new Dictionary<ulong, float>();   // i41
+        private static readonly Dictionary<ulong, float> LastPrintRequest = new Dictionary<ulong, float>();
         private static readonly Dictionary<ulong, HostPhotoTransfer> Outgoing = new Dictionary<ulong, HostPhotoTransfer>();
         private static readonly Dictionary<ulong, Queue<uint>> TransferQueues = new Dictionary<ulong, Queue<uint>>();
 
@@ -69,14 +69,14 @@ namespace ThreatDetectionComputer.PhotoPrototype {
         private static uint _lastRequestId;
         private static float _lastRequestAt;
         private static int _requestAttempts;
-        private static float _lastPrintRequestAt;                 // i41
-        private static uint _pendingPrintReplyPhotoId;            // i41
-        private static ulong _pendingPrintReplyFurnitureId;       // i41
-        private static float _pendingPrintReplyAt;                // i41
+        private static float _lastPrintRequestAt;
+        private static uint _pendingPrintReplyPhotoId;
+        private static ulong _pendingPrintReplyFurnitureId;
+        private static float _pendingPrintReplyAt;
         private static readonly Dictionary<uint, byte[]> ClientPhotos = new Dictionary<uint, byte[]>();
 
-        // i41: host-only bridges from Unity/NGO lifecycle notifications to the
-        // existing immutable i40 session id.
+        // Host-only bridges from Unity/NGO lifecycle notifications to the
+        // existing immutable session id.
         private static uint _hostClockPendingId;
         private static uint _hostClockPrintingId;
         private static float _hostPendingRealtime;
@@ -95,7 +95,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             get { return !IsReplicaClient; } // Standalone and host keep local prior capture behavior.
         }
 
-        // i41 UX contract: after a client's own dock sends PrintRequest, the black
+        // UX contract: after a client's own dock sends PrintRequest, the black
         // body remains visible until the host's authoritative STATE starts its own
         // print lifetime.  STATE then plays the single chirp/image/countdown path;
         // the request optimistically changes nothing locally and there is no retry path.
@@ -177,7 +177,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             }
         }
 
-        // i41: invoked by the chirp-validated unlocked laptop-use short action only.
+        // Invoked by the chirp-validated unlocked laptop-use short action only.
         // The request is advisory; the host validates again before mutating the
         // shared presenter.
         internal static bool RequestPrintFromHost() {
@@ -337,7 +337,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             // 69.
             bool ok = hello.ProtocolVersion == 4
                    && hello.BuildVersion == 69
-                   && (hello.Features & 31u) == 31u; // i42: PNG+STATE+printing+waveform
+                   && (hello.Features & 31u) == 31u; // PNG+STATE+printing+waveform
             // WELCOME is sent even on mismatch so the client learns it was refused rather than
             // retrying forever.
             Send(WelcomeName, sender, ThreatComputerNetworkCodec.EncodeWelcome(ok, _epoch));
