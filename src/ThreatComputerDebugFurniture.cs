@@ -8,7 +8,7 @@ using UnityEngine;
 namespace ThreatDetectionComputer.PhotoPrototype
 {
     /// <summary>
-    /// Priority 2A/2B preview only. Creates one isolated local object placed relative to the ship bounds;
+    /// Preview only. Creates one isolated local object placed relative to the ship bounds;
     /// it is not a Netcode prefab, deployable, or source of network behaviour.
     /// </summary>
     internal static class ThreatComputerDebugFurniture
