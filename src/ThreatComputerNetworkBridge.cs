@@ -121,7 +121,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             _log = logger;
             _enabled = config.Bind("Multiplayer", "NetworkFoundationEnabled", true,
                 "i42: host-only photos, synchronized waveform and robust client PNG/print lifecycle. Disable only to compare legacy independent i37 photography and local waveforms on all peers.");
-            _log.LogInfo("[i39 Net] Initialized: protocol=" + 4 + " build=" + 69 + "; authoritative PNG/state/printing, waveform and i41 lifecycle recovery retained; i37 renderer unchanged.");
+            _log.LogInfo("[i39 Net] Initialized: protocol=" + ThreatComputerNetworkCodec.Protocol + " build=" + ThreatComputerNetworkCodec.Build + "; authoritative PNG/state/printing, waveform and i41 lifecycle recovery retained; i37 renderer unchanged.");
         }
 
         // Drive after ThreatComputerScreenPresenter.Tick so timeout binding and
@@ -318,7 +318,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
                 int available = reader.Length - reader.Position;
                 // Both directions accept 5 to 2048 bytes, the same bounds Send enforces. A
                 // 960-byte chunk plus its header fits inside them.
-                if (available < 5 || available > 2048) return false;
+                if (available < 5 || available > ThreatComputerNetworkCodec.MaximumMessageBytes) return false;
                 payload = new byte[available];
                 for (int i = 0; i < payload.Length; i++) reader.ReadByteSafe(out payload[i]);
                 return true;
@@ -335,9 +335,9 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             LastHello[sender] = now;
             // All five low feature bits must be set, together with the exact protocol 4 and build
             // 69.
-            bool ok = hello.ProtocolVersion == 4
-                   && hello.BuildVersion == 69
-                   && (hello.Features & 31u) == 31u; // PNG+STATE+printing+waveform
+            bool ok = hello.ProtocolVersion == ThreatComputerNetworkCodec.Protocol
+                   && hello.BuildVersion == ThreatComputerNetworkCodec.Build
+                   && (hello.Features & ThreatComputerNetworkCodec.Capabilities) == ThreatComputerNetworkCodec.Capabilities; // PNG+STATE+printing+waveform
             // WELCOME is sent even on mismatch so the client learns it was refused rather than
             // retrying forever.
             Send(WelcomeName, sender, ThreatComputerNetworkCodec.EncodeWelcome(ok, _epoch));
@@ -355,7 +355,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             if (_manager == null || _manager.IsServer || sender != NetworkManager.ServerClientId) return;
             if (!TryRead(ref reader, out byte[] bytes) || !ThreatComputerNetworkCodec.TryReadWelcome(bytes, out ThreatComputerNetworkCodec.Welcome welcome)) return;
             // A refused client waits 10 s before sending HELLO again, instead of the 3 s retry.
-            if (!welcome.Accepted || welcome.ProtocolVersion != 4 || welcome.BuildVersion != 69 || welcome.SessionEpoch == 0) {
+            if (!welcome.Accepted || welcome.ProtocolVersion != ThreatComputerNetworkCodec.Protocol || welcome.BuildVersion != ThreatComputerNetworkCodec.Build || welcome.SessionEpoch == 0) {
                 _clientWelcome = false;
                 _nextHello = Time.realtimeSinceStartup + 10f;
                 _log?.LogError("[Threat Computer Net] Protocol/build mismatch or host refusal; matching i42 required.");
@@ -442,7 +442,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             // The attempt counts even if the send below fails.
             _lastRequestAt = now;
             ++_requestAttempts;
-            if (Send(PhotoRequestName, NetworkManager.ServerClientId, ThreatComputerNetworkCodec.EncodePhotoRequest(_epoch, missing))) _log?.LogInfo("[i39 Net] Requesting host PNG photo=" + missing + " attempt=" + _requestAttempts + "/" + 3 + ".");
+            if (Send(PhotoRequestName, NetworkManager.ServerClientId, ThreatComputerNetworkCodec.EncodePhotoRequest(_epoch, missing))) _log?.LogInfo("[i39 Net] Requesting host PNG photo=" + missing + " attempt=" + _requestAttempts + "/" + ThreatComputerLifecyclePolicy.MaximumAttemptsPerCycle + ".");
         }
 
         private static void OnPhotoRequest(ulong sender, FastBufferReader reader) {
@@ -456,7 +456,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             // The 524288-byte cap keeps the chunk count inside the ushort ChunkCount field: 524288
             // / 960 rounds up to 547 chunks. Photos whose PNG header gives no dimensions are never
             // queued.
-            if (png == null || png.Length > 524288 || !ThreatComputerNetworkCodec.TryReadPngDimensions(png, out ushort width, out ushort height)) return;
+            if (png == null || png.Length > ThreatComputerNetworkCodec.MaximumPhotoBytes || !ThreatComputerNetworkCodec.TryReadPngDimensions(png, out ushort width, out ushort height)) return;
             Queue<uint> queue;
             if (!TransferQueues.TryGetValue(sender, out queue)) { queue = new Queue<uint>(); TransferQueues[sender] = queue; }
             // A photo already being sent is not queued again. Each peer's queue holds at most 2
@@ -476,12 +476,12 @@ namespace ThreatDetectionComputer.PhotoPrototype {
                     byte[] png = ThreatComputerScreenPresenter.NetworkPhotoBytes(id);
                     // The photo is checked again at dequeue because it may have been replaced
                     // since the request. A failed check skips this peer for this frame.
-                    if (png == null || png.Length > 524288 || !ThreatComputerNetworkCodec.TryReadPngDimensions(png, out ushort width, out ushort height)) continue;
+                    if (png == null || png.Length > ThreatComputerNetworkCodec.MaximumPhotoBytes || !ThreatComputerNetworkCodec.TryReadPngDimensions(png, out ushort width, out ushort height)) continue;
                     // Chunk count is the ceiling of length / 960. A 2000-byte PNG gives (2000 +
                     // 959) / 960 = 3 chunks of 960, 960 and 80 bytes. The bytes are cloned so the
                     // in-flight transfer keeps the exact bytes the digest was taken from.
                     transfer = new HostPhotoTransfer {
-                        Id = id, Png = (byte[])png.Clone(), Count = (png.Length + 960 - 1) / 960,
+                        Id = id, Png = (byte[])png.Clone(), Count = (png.Length + ThreatComputerNetworkCodec.ChunkBytes - 1) / ThreatComputerNetworkCodec.ChunkBytes,
                         StartedAt = Time.realtimeSinceStartup, Width = width, Height = height, Digest = ThreatComputerNetworkCodec.Sha256(png)
                     };
                     Outgoing[client] = transfer;
@@ -499,8 +499,8 @@ namespace ThreatDetectionComputer.PhotoPrototype {
                 }
                 // At 4 chunks per frame, a 547-chunk photo takes about 137 frames to send.
                 for (int n = 0; n < OutgoingChunksPerFrame && transfer.NextChunk < transfer.Count; ++n) {
-                    int offset = transfer.NextChunk * 960;
-                    int length = Math.Min(960, transfer.Png.Length - offset);
+                    int offset = transfer.NextChunk * ThreatComputerNetworkCodec.ChunkBytes;
+                    int length = Math.Min(ThreatComputerNetworkCodec.ChunkBytes, transfer.Png.Length - offset);
                     // If a send fails, NextChunk is not advanced, so the same chunk is tried again
                     // on the next frame.
                     if (!Send(PhotoChunkName, client, ThreatComputerNetworkCodec.EncodePhotoChunk(_epoch, transfer.Id, (ushort)transfer.NextChunk, transfer.Png, offset, length), NetworkDelivery.ReliableFragmentedSequenced)) break;
@@ -542,10 +542,10 @@ namespace ThreatDetectionComputer.PhotoPrototype {
             // inside its chunk count.
             if (!TryRead(ref reader, out byte[] bytes) || !ThreatComputerNetworkCodec.TryReadPhotoChunk(bytes, out ThreatComputerNetworkCodec.PhotoChunk chunk) || chunk.SessionEpoch != _epoch || chunk.PhotoId != Receiving.Header.PhotoId || chunk.Index >= Receiving.Header.ChunkCount || !IsRelevantClientId(chunk.PhotoId)) return;
             ReceivePhoto current = Receiving;
-            int offset = chunk.Index * 960;
+            int offset = chunk.Index * ThreatComputerNetworkCodec.ChunkBytes;
             // Only the last chunk may be shorter than 960 bytes. A wrong length aborts the whole
             // receive.
-            int expected = Math.Min(960, current.Bytes.Length - offset);
+            int expected = Math.Min(ThreatComputerNetworkCodec.ChunkBytes, current.Bytes.Length - offset);
             if (chunk.Bytes.Length != expected) { _log?.LogWarning("[i39 Net] Invalid PNG chunk length photo=" + chunk.PhotoId); Receiving = null; return; }
             // A repeated chunk index is ignored so Count cannot reach ChunkCount early.
             if (current.Received[chunk.Index]) return;
@@ -803,7 +803,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
         private static bool Send(string name, ulong peer, byte[] bytes, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced) {
             // Payloads outside 5..2048 bytes are refused here, matching the bounds TryRead applies
             // on receipt.
-            if (_messages == null || _manager == null || !_manager.IsListening || bytes.Length < 5 || bytes.Length > 2048) return false;
+            if (_messages == null || _manager == null || !_manager.IsListening || bytes.Length < 5 || bytes.Length > ThreatComputerNetworkCodec.MaximumMessageBytes) return false;
             try {
                 // The writer starts at the payload size and may grow to 16 bytes more.
                 using (FastBufferWriter writer = new FastBufferWriter(bytes.Length, Unity.Collections.Allocator.Temp, bytes.Length + 16)) {
