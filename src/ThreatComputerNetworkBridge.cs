@@ -234,7 +234,7 @@ namespace ThreatDetectionComputer.PhotoPrototype {
                 _registered = true;
                 _clientWelcome = false;
                 // A client's epoch stays 0 until WELCOME supplies the host's epoch.
-                _epoch = (ulong)(nm.IsServer ? NewSessionEpoch() : 0uL);
+                _epoch = nm.IsServer ? NewSessionEpoch() : 0uL;
                 _revision = 0;
                 _nextHello = 0f;
                 _nextProbe = 0f;
