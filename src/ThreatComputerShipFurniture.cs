@@ -61,7 +61,7 @@ internal static class ThreatComputerShipFurniture {
             // is placed PlacementHalfHeight above it.
             while (visual.transform.childCount > 0) {
                 Transform child = visual.transform.GetChild(0); child.SetParent(root.transform, false);
-                child.localPosition = new Vector3(0f,-0.5f,0f); child.localRotation = Quaternion.identity; child.localScale = Vector3.one * ApprovedScale;
+                child.localPosition = new Vector3(0f,-PlacementHalfHeight,0f); child.localRotation = Quaternion.identity; child.localScale = Vector3.one * ApprovedScale;
             }
             // Only the emptied container is destroyed; its children already belong to root.
             UnityEngine.Object.Destroy(visual);
@@ -76,7 +76,7 @@ internal static class ThreatComputerShipFurniture {
             BoxCollider placementCollider = root.AddComponent<BoxCollider>(); placementCollider.center = Vector3.zero; placementCollider.size = new Vector3(2.2695f,1f,1.5130f); placementCollider.isTrigger = false; placeable.placeObjectCollider = placementCollider;
             // Selection box spans -0.5 + 0.775 - 1.275 = 0 ... more exactly centre 0.775 ± 1.275,
             // which is y -0.5 to 2.05. That covers the full 2.55 m console from the deck up.
-            BoxCollider interactionCollider = root.AddComponent<BoxCollider>(); interactionCollider.center = new Vector3(0f,0.775f,0f); interactionCollider.size = new Vector3(2.2695f,2.55f,1.5130f); interactionCollider.isTrigger = false;
+            BoxCollider interactionCollider = root.AddComponent<BoxCollider>(); interactionCollider.center = new Vector3(0f,0.775f,0f); interactionCollider.size = new Vector3(2.2695f,ApprovedConsoleHeight,1.5130f); interactionCollider.isTrigger = false;
             placeable.mainMesh = body; placeable.mainTransform = bodyTransform;
             // maxNumber 1 allows one purchase; canBeStored lets build mode move the console into
             // storage, which Tick treats as "detach".
