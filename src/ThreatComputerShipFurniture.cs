@@ -141,7 +141,7 @@ internal static class ThreatComputerShipFurniture {
         int nativeMask = 0; ShipBuildModeManager build = ShipBuildModeManager.Instance;
         // The build manager's placement mask is read by reflection and accepted as either a
         // LayerMask or an int. If neither applies, the mask stays 0.
-        if (build != null && NativePlacementMaskField != null) { object value = NativePlacementMaskField.GetValue(build); if (value is LayerMask) nativeMask = ((LayerMask)value).value; else if (value is int) { int mask = (int)value; nativeMask = mask; } }
+        if (build != null && NativePlacementMaskField != null) { object value = NativePlacementMaskField.GetValue(build); if (value is LayerMask) nativeMask = ((LayerMask)value).value; else if (value is int) { nativeMask = (int)value; } }
         // -5 is every layer except bit 2, Unity's Ignore Raycast layer. The native mask is tried
         // first.
         int[] attempts = nativeMask != 0 ? new int[]{nativeMask, -5} : new int[]{-5};
