@@ -67,7 +67,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // 180 x 49, so it passes.
             if ((long)Width.Value * 30 != (long)Height.Value * 49)
                 log.LogWarning("[PlayerSettings] Capture resolution " + Width.Value + "x" + Height.Value + " differs from the monitor's 49:30 aspect ratio. Use matching presets: " +
-                    "Small 196x120 | Default 294x180 | Large 392x240 | Extra large 588x360.");
+                    PresetSummary + ".");
         }
 
         /// <summary>
