@@ -111,7 +111,7 @@ internal static class PhotoCaptureIsolation
     internal static bool SkipAlternateLegacyRecaptureDiagnostic{get;private set;}
     internal static bool SingleSafeViewDiagnostic{get;private set;}
     internal static bool FinalViewLegacyReferenceDiagnostic{get;private set;}
-    // i25 makes the final-view path the default Normal behavior; all diagnostic modes remain independent.
+    // The final-view path is the default Normal behavior; all diagnostic modes remain independent.
     internal static bool ExperimentalNormalFinalViewLegacyReference{get;private set;}
     /// <summary>
     /// Normal always gets three view attempts; diagnostic modes drop to one only when

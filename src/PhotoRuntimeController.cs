@@ -399,7 +399,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         /// </summary>
         internal void Tick(string hookName)
         {
-            // v0.1.12i35: clients never create scan captures. They rebuild only
+            // Clients never create scan captures. They rebuild only
             // lightweight custody/display state from authenticated delivery metadata.
             if (ThreatComputerNetworkBridge.IsReplicaClient)
             {
@@ -501,7 +501,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 if (_wasExpeditionActive)
                 {
                     _wasExpeditionActive = false;
-                    // v0.1.12i41: do not publish, enqueue or retry after the scene
+                    // Do not publish, enqueue or retry after the scene
                     // that created the photo has been left.
                     _roundGeneration++;
                     // The field can still hold a token that a finished worker coroutine has
@@ -708,7 +708,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 Record("Unprocessed indoor monster observed: " + Describe(present) + " instance=" + present.GetInstanceID() + "; ventAnimationFinished=" + present.ventAnimationFinished);
             }
 
-            // v0.1.12i29: never let fallback/session-resume scans consume a
+            // Never let fallback/session-resume scans consume a
             // monster before its physical vent-exit sequence has finished.
             if (IsAssignedToOccupiedVent(present))
             {
@@ -749,7 +749,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         /// </summary>
         internal void ObserveVentRelease(EnemyVent vent)
         {
-            // v0.1.12i35: replica release notices are never enqueued as local
+            // Replica release notices are never enqueued as local
             // photo events, preventing a client from claiming or retrying a host
             // server capture.
             if (ThreatComputerNetworkBridge.IsReplicaClient)
@@ -968,7 +968,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         {
             if (ThreatComputerNetworkBridge.IsReplicaClient)
             {
-                return false; // i35: clients acquire no camera/private-layer resources
+                return false; // clients acquire no camera/private-layer resources
             }
             ThreatComputerScreenPresenter.AdvancePendingClock();
             if (_busy)
@@ -976,7 +976,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 Record("Capture skipped: already busy (" + trigger + ")");
                 return false;
             }
-            // i21: a new camera/HDRP event is suppressed while the decision
+            // A new camera/HDRP event is suppressed while the decision
             // screen already has a pending or printed foreground scan. No queue.
             if (ThreatComputerScreenPresenter.IsCaptureBlocked)
             {
@@ -1229,7 +1229,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     while (true)
                     {
                         stagedOutcome = new PhotoStagedCaptureOutcome();
-                        // i37 test-only seam: one-shot when enabled.
+                        // Test-only: one-shot when enabled.
                         bool deliberateZero = _zeroVisibleTestProbe.ShouldOffer(useStaged, emptyRetries);
                         // Calling this only builds the enumerator. No capture work happens until
                         // PumpStagedCapture advances it.

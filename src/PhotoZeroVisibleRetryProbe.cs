@@ -1,8 +1,8 @@
 namespace ThreatDetectionComputer.PhotoPrototype
 {
     /// <summary>
-    /// i37 test-only seam: once per game process, rejects one otherwise valid staged view as if
-    /// its GPU mask had no visible monster pixels, so the i36 alternate-view retry can be seen
+    /// Test-only: once per game process, rejects one otherwise valid staged view as if
+    /// its GPU mask had no visible monster pixels, so the alternate-view retry can be seen
     /// working. It is offered only on the first staged attempt and never again once used.
     /// </summary>
     internal sealed class PhotoZeroVisibleRetryProbe
