@@ -165,11 +165,11 @@ internal static class PhotoCaptureIsolation
             bool wasPixelated=oldPixelation.Value;
             // True when the final-view flag is currently off, meaning the migration will turn it
             // on.
-            bool unevaluatedFinallyEvaluated=!finalViewDefault.Value;
+            bool turnFinalViewOn=!finalViewDefault.Value;
             if(wasPixelated)oldPixelation.Value=false;
-            if(unevaluatedFinallyEvaluated)finalViewDefault.Value=true;
+            if(turnFinalViewOn)finalViewDefault.Value=true;
             migration.Value=1;
-            log.LogInfo("[CaptureDefaults] i25 one-time migration: pixelationOff="+wasPixelated+" finalViewOn="+unevaluatedFinallyEvaluated+"; both flags remain user-configurable after this upgrade.");
+            log.LogInfo("[CaptureDefaults] i25 one-time migration: pixelationOff="+wasPixelated+" finalViewOn="+turnFinalViewOn+"; both flags remain user-configurable after this upgrade.");
         }
         // Read after the migration so it reflects any value the migration just wrote.
         ExperimentalNormalFinalViewLegacyReference=finalViewDefault.Value;

@@ -642,11 +642,11 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 {
                     if (_handledAutomaticEnemies.Contains(enemy.GetInstanceID())) continue;
                     if (_firstVentEnemyType != null && enemy.enemyType != _firstVentEnemyType) continue;
-                    float distance = (enemy.transform.position - _firstVentPosition).sqrMagnitude;
-                    if (distance < best)
+                    float distanceSq = (enemy.transform.position - _firstVentPosition).sqrMagnitude;
+                    if (distanceSq < best)
                     {
                         candidate = enemy;
-                        best = distance;
+                        best = distanceSq;
                     }
                 }
 
@@ -2069,11 +2069,11 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     }
                 }
 
-                StartOfRound rm = StartOfRound.Instance;
-                bool roundReady = rm != null;
+                StartOfRound start = StartOfRound.Instance;
+                bool roundReady = start != null;
                 string message = reason + ": updates=" + _updateFrames + ", focused=" + Application.isFocused +
                     ", newKeyboard=" + (Keyboard.current != null) + ", legacyInput=" + _legacyInputUsable +
-                    ", round=" + roundReady + ", shipPhase=" + (roundReady && rm.inShipPhase) +
+                    ", round=" + roundReady + ", shipPhase=" + (roundReady && start.inShipPhase) +
                     ", activeLiving=" + living + ", notOutside=" + notOutsideLiving + ", eligibleIndoor=" + eligible + ", busy=" + _busy;
                 Record(message);
 
