@@ -54,7 +54,7 @@ internal static class PhotoAutomaticSpawnDelayDefaults
     /// 0 with 2 moves to 5, while revision 0 with 3 is kept.
     /// </summary>
     internal static bool ShouldMigrate(int savedRevision, float savedSeconds)
-    { return savedRevision < 1 && savedSeconds == PreviousSeconds; }
+    { return savedRevision < PresetRevision && savedSeconds == PreviousSeconds; }
 }
 
 internal sealed class PhotoCameraPlacementAudit
@@ -95,7 +95,7 @@ internal static class PhotoCaptureDefaults
     /// Only revisions below 2 at a former standard size migrate; 640x480 at revision 1 becomes
     /// 294x180, while 800x600 is kept.
     /// </summary>
-    internal static bool ShouldMigrateResolution(int revision,int width,int height) {return revision<2&&IsPreviousStandardResolution(width,height);}
+    internal static bool ShouldMigrateResolution(int revision,int width,int height) {return revision<ResolutionPresetRevision&&IsPreviousStandardResolution(width,height);}
 }
 internal static class PhotoCaptureIsolation
 {

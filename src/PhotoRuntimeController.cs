@@ -142,24 +142,24 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     "Debug: cycle available living *interior* enemies.");
                 _autoCaptureFirstIndoor = _config.Bind("Diagnostics", "AutoCaptureFirstIndoorEnemy", true,
                     "Automatically capture eligible new indoor monster spawns (one pending photo, no queue). Also enables the first vent-release delay.");
-                _automaticSpawnDelay = _config.Bind("Photography", "AutomaticSpawnDelaySeconds", 5.0f,
+                _automaticSpawnDelay = _config.Bind("Photography", "AutomaticSpawnDelaySeconds", PhotoAutomaticSpawnDelayDefaults.Seconds,
                     new ConfigDescription("Default 5 seconds after a real indoor vent release before automatic photography. Other eligible/non-vent spawns use the same delay after vent-ready observation. Manual F6/P remains immediate.", new AcceptableValueRange<float>(0f, 10f)));
                 _automaticSpawnDelayPresetRevision = _config.Bind("Photography", "AutomaticSpawnDelayPresetRevision", 0,
                     "Internal i29 spawn-delay default migration marker. Other custom delays are preserved.");
                 // The revision marker makes this migration run once: whatever ShouldMigrate
                 // decides, the marker is set to 1, so later starts keep the user's value.
-                if (_automaticSpawnDelayPresetRevision.Value < 1)
+                if (_automaticSpawnDelayPresetRevision.Value < PhotoAutomaticSpawnDelayDefaults.PresetRevision)
                 {
                     if (PhotoAutomaticSpawnDelayDefaults.ShouldMigrate(_automaticSpawnDelayPresetRevision.Value, _automaticSpawnDelay.Value))
                     {
-                        _automaticSpawnDelay.Value = 5f;
+                        _automaticSpawnDelay.Value = PhotoAutomaticSpawnDelayDefaults.Seconds;
                         _logger.LogInfo("[PhotoTest] i29: Migrated prior 2-second default to a 5-second automatic spawn delay.");
                     }
                     else
                     {
                         _logger.LogInfo("[PhotoTest] i29: Preserved automatic spawn delay=" + _automaticSpawnDelay.Value.ToString("F2") + "s.");
                     }
-                    _automaticSpawnDelayPresetRevision.Value = 1;
+                    _automaticSpawnDelayPresetRevision.Value = PhotoAutomaticSpawnDelayDefaults.PresetRevision;
                 }
                 // Width and height are bound by ThreatComputerPlayerSettings, not here, and are
                 // shared with it.
@@ -170,17 +170,17 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 // Marker 2 gates a one-time check. 294x180 is written only when
                 // ShouldMigrateResolution says the stored size is an untouched earlier default;
                 // afterwards any size the user sets is kept.
-                if (_photoResolutionPresetRevision.Value < 2)
+                if (_photoResolutionPresetRevision.Value < PhotoCaptureDefaults.ResolutionPresetRevision)
                 {
                     if (PhotoCaptureDefaults.ShouldMigrateResolution(_photoResolutionPresetRevision.Value, _width.Value, _height.Value))
                     {
                         int oldWidth = _width.Value;
                         int oldHeight = _height.Value;
-                        _width.Value = 294;
-                        _height.Value = 180;
+                        _width.Value = PhotoCaptureDefaults.Width;
+                        _height.Value = PhotoCaptureDefaults.Height;
                         _logger.LogInfo("[PhotoTest] i25: Upgraded previous standard capture resolution " + oldWidth + "x" + oldHeight + " to 294x180. Custom sizes remain available.");
                     }
-                    else if (_width.Value == 294 && _height.Value == 180)
+                    else if (_width.Value == PhotoCaptureDefaults.Width && _height.Value == PhotoCaptureDefaults.Height)
                     {
                         _logger.LogInfo("[PhotoTest] i25: Using default photography resolution 294x180.");
                     }
@@ -188,7 +188,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     {
                         _logger.LogInfo("[PhotoTest] i25: Preserved custom photography resolution " + _width.Value + "x" + _height.Value + ".");
                     }
-                    _photoResolutionPresetRevision.Value = 2;
+                    _photoResolutionPresetRevision.Value = PhotoCaptureDefaults.ResolutionPresetRevision;
                 }
                 ThreatComputerPlayerSettings.WarnIfAspectMismatch(_logger);
                 _logger.LogInfo("[PhotoTest] Active photography output resolution=" + _width.Value + "x" + _height.Value + ".");

@@ -187,8 +187,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // Both the numbers and the names are checked, so a match on either one rejects the
             // renderer.
             if (layer == 5 ||   // UI
-                layer == 14 ||  // MapRadar
-                layer == 22 ||  // ScanNode
+                layer == CameraPlacement.MapRadarLayer ||
+                layer == CameraPlacement.ScanNodeLayer ||
                 string.Equals(layerName, "UI", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(layerName, "MapRadar", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(layerName, "ScanNode", StringComparison.OrdinalIgnoreCase))
@@ -276,8 +276,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // Generous prefetch radius keeps complete scenery alive, but large
             // dependency-built terrain or facility meshes are never admitted
             // merely because an infinite bounding box overlaps the circle.
-            if (boundsAabb.SqrDistance(plan.Position) > 28f * 28f &&
-                boundsAabb.SqrDistance(plan.LookAt) > 28f * 28f)
+            if (boundsAabb.SqrDistance(plan.Position) > SearchRadius * SearchRadius &&
+                boundsAabb.SqrDistance(plan.LookAt) > SearchRadius * SearchRadius)
                 return;
 
             if (!GeometryUtility.TestPlanesAABB(frustum, boundsAabb))

@@ -46,8 +46,8 @@ internal static class CameraPlacement
     private const float NearClip = 0.07f;
     private static readonly RaycastHit[] SightHits = new RaycastHit[96];
     // Map helpers are never used when fitting the camera to the enemy.
-    private const int MapRadarLayer = 14;
-    private const int ScanNodeLayer = 22;
+    internal const int MapRadarLayer = 14;
+    internal const int ScanNodeLayer = 22;
 
     /// <summary>
     /// Collects the enemy's meshes, tries viewpoints on rings around it at two eye
