@@ -813,8 +813,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         /// </summary>
         private void ConsumeAllPresentEnemies()
         {
-            EnemyAI[] enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>();
-            foreach (EnemyAI enemy in enemies)
+            foreach (EnemyAI enemy in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
             {
                 if (IsEligible(enemy) && (enemy.ventAnimationFinished || enemy.exitVentAnimationTime <= 0f))
                 {
@@ -831,8 +830,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
         {
             EnemyAI released = null;
             float bestSq = 625f; // 25 m, squared.
-            EnemyAI[] enemies = UnityEngine.Object.FindObjectsOfType<EnemyAI>();
-            foreach (EnemyAI enemy in enemies)
+            foreach (EnemyAI enemy in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
             {
                 if (!IsEligible(enemy) || enemy.enemyType != vent.enemyType || _handledAutomaticEnemies.Contains(enemy.GetInstanceID()))
                     continue;
@@ -1003,8 +1001,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // refused. The catch below is the only place that releases it if the coroutine never
             // starts.
             _busy = true;
-            var isolationMode = PhotoCaptureIsolation.Mode;
-            PhotoFrameStallMonitor.CaptureStarted(isolationMode.ToString());
+            PhotoFrameStallMonitor.CaptureStarted(PhotoCaptureIsolation.Mode.ToString());
             Record("Capture queued from " + trigger + " for " + Describe(enemy) + " [INDOOR]");
             try
             {
@@ -1714,7 +1711,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                         // marked handled here.
                         if (result.HasScan && string.IsNullOrEmpty(result.ScanFailure) && result.ScanFinalPng != null)
                         {
-                            using (PhotoCaptureProfiler.Scope presenterScope = PhotoCaptureProfiler.Measure("PresenterSubmit"))
+                            using (PhotoCaptureProfiler.Measure("PresenterSubmit"))
                             {
                                 presentedCapturedPhoto = ThreatComputerScreenPresenter.SubmitCapturedPhoto(result.ScanFinalPng);
                             }
@@ -2071,11 +2068,10 @@ namespace ThreatDetectionComputer.PhotoPrototype
 
                 StartOfRound start = StartOfRound.Instance;
                 bool roundReady = start != null;
-                string message = reason + ": updates=" + _updateFrames + ", focused=" + Application.isFocused +
+                Record(reason + ": updates=" + _updateFrames + ", focused=" + Application.isFocused +
                     ", newKeyboard=" + (Keyboard.current != null) + ", legacyInput=" + _legacyInputUsable +
                     ", round=" + roundReady + ", shipPhase=" + (roundReady && start.inShipPhase) +
-                    ", activeLiving=" + living + ", notOutside=" + notOutsideLiving + ", eligibleIndoor=" + eligible + ", busy=" + _busy;
-                Record(message);
+                    ", activeLiving=" + living + ", notOutside=" + notOutsideLiving + ", eligibleIndoor=" + eligible + ", busy=" + _busy);
 
                 // The per-enemy dump is limited to eight entries and skipped for heartbeats, so
                 // the periodic census stays one line.
