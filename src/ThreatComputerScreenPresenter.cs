@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ThreatDetectionComputer.PhotoPrototype
 {
     /// <summary>
-    /// Priority 3 main-display state machine:
+    /// Main-display state machine:
     /// STANDBY -> (final scan) PHOTO_PENDING -> (E on main display) PRINTING -> PHOTO_DISPLAYED.
     /// Bottom half is reserved; the circular display material is independent and never changed here.
     /// A pending photo expires if E is not pressed in time; further captures are not queued.

@@ -84,7 +84,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 new ConfigDescription("Target redraw rate for the circular waveform only, not the main photo display.", new AcceptableValueRange<int>(5, 30)));
             _countReference = cfg.Bind("Priority4Waveform", "CountReference", 10f,
                 new ConfigDescription("Number of living interior monsters giving full waveform frequency/agitation. Default 10; combined power determines amplitude separately.", new AcceptableValueRange<float>(1f, 64f)));
-            // i26 introduces the i24/i25 10-entity default. Preserve any other
+            // The count reference default is now 10 entities. Preserve any other
             // manually-customized value already stored by an earlier release.
             ConfigEntry<int> countReferenceMigrationRevision = cfg.Bind("Priority4Waveform", "CountReferencePresetRevision", 0,
                 "Internal i26 one-time migration marker. Once set to 1, later custom CountReference values are retained.");
@@ -201,7 +201,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
 
             try
             {
-                // i40: relay clients use the local host's replicated packet so
+                // Relay clients use the local host's replicated packet so
                 // preview/print and remote waveforms read the same source.
                 ThreatComputerThreatReading threat = ThreatComputerThreatSampler.Latest;
                 // Host-normalized values are preferred so clients draw with the host's reference
@@ -370,7 +370,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
     }
 
     // The host-measured normalized frequency/power values already define the
-    // secondary waveform. This pure helper documents the i38 authority rule:
+    // secondary waveform. This pure helper documents the authority rule:
     // network/listen/local winners may sample and advertise; relay clients
     // consume the replicated reading and clear only when the computer or
     // expedition closes.
