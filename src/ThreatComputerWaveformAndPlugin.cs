@@ -66,13 +66,13 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // The floor of 1 prevents division by zero. The fallback of 10 applies when this is
             // called before Initialize.
             return ThreatComputerWaveformSyncPolicy.NormalizeCount(living,
-                Mathf.Max(1f, _countReference != null ? _countReference.Value : 10f));
+                Mathf.Max(1f, _countReference != null ? _countReference.Value : ThreatComputerWaveformMath.DefaultCountReference));
         }
 
         internal static float HostNormalizedPower(float combinedPower)
         {
             return ThreatComputerWaveformSyncPolicy.NormalizePower(combinedPower,
-                Mathf.Max(1f, _powerReference != null ? _powerReference.Value : 20f));
+                Mathf.Max(1f, _powerReference != null ? _powerReference.Value : ThreatComputerWaveformMath.DefaultPowerReference));
         }
 
         internal static void Initialize(ConfigFile cfg, ManualLogSource log)
@@ -82,18 +82,18 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 "Animate the secondary circular display using living interior enemy count and combined power.");
             _framesPerSecond = cfg.Bind("Priority4Waveform", "FramesPerSecond", 20,
                 new ConfigDescription("Target redraw rate for the circular waveform only, not the main photo display.", new AcceptableValueRange<int>(5, 30)));
-            _countReference = cfg.Bind("Priority4Waveform", "CountReference", 10f,
+            _countReference = cfg.Bind("Priority4Waveform", "CountReference", ThreatComputerWaveformMath.DefaultCountReference,
                 new ConfigDescription("Number of living interior monsters giving full waveform frequency/agitation. Default 10; combined power determines amplitude separately.", new AcceptableValueRange<float>(1f, 64f)));
             // The count reference default is now 10 entities. Preserve any other
             // manually-customized value already stored by an earlier release.
             ConfigEntry<int> countReferenceMigrationRevision = cfg.Bind("Priority4Waveform", "CountReferencePresetRevision", 0,
                 "Internal i26 one-time migration marker. Once set to 1, later custom CountReference values are retained.");
-            if (countReferenceMigrationRevision.Value < 1)
+            if (countReferenceMigrationRevision.Value < ThreatComputerWaveformMath.CountReferencePresetRevision)
             {
                 if (ThreatComputerWaveformMath.ShouldMigrateCountReference(
                     countReferenceMigrationRevision.Value, _countReference.Value))
                 {
-                    _countReference.Value = 10f;
+                    _countReference.Value = ThreatComputerWaveformMath.DefaultCountReference;
                     log.LogInfo("[ThreatWaveform] i26 upgraded previous standard CountReference 8 -> 10; you may change it manually afterward.");
                 }
                 else
@@ -101,9 +101,9 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     log.LogInfo("[ThreatWaveform] i26 preserved custom CountReference=" + _countReference.Value.ToString("F2") + ".");
                 }
 
-                countReferenceMigrationRevision.Value = 1;
+                countReferenceMigrationRevision.Value = ThreatComputerWaveformMath.CountReferencePresetRevision;
             }
-            _powerReference = cfg.Bind("Priority4Waveform", "PowerReference", 20f,
+            _powerReference = cfg.Bind("Priority4Waveform", "PowerReference", ThreatComputerWaveformMath.DefaultPowerReference,
                 new ConfigDescription("Combined interior monster power giving full waveform peak height.", new AcceptableValueRange<float>(1f, 200f)));
             _responseSeconds = cfg.Bind("Priority4Waveform", "SmoothingSeconds", 1.0f,
                 new ConfigDescription("Rise/fall smoothing time for the threat signal.", new AcceptableValueRange<float>(0.1f, 5f)));
@@ -293,7 +293,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 }
                 // 384 * 0.39 = 149.76, the same scale as the trace. This point is not clamped, but
                 // BlendPixel discards anything off the texture or outside the circle.
-                int newestY = 192 + Mathf.RoundToInt(History[_historyHead] * 384f * 0.39f);
+                int newestY = 192 + Mathf.RoundToInt(History[_historyHead] * TextureSize * 0.39f);
                 PaintTrace(TextureSize - 21, newestY, 1.10f);
             }
             _outputTexture.SetPixels32(_frame);
