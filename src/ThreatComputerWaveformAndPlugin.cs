@@ -223,7 +223,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 _random = unchecked(_random * 1664525u + 1013904223u);
                 // Takes 16 bits of the generator state, giving 0..65535, and maps them to about
                 // -1..1. For example, 0 → -1 and 65535 → 1.
-                float noise = (float)(_random >> 8 & 0xffff) / 32767.5f - 1f;
+                float noise = (_random >> 8 & 0xffff) / 32767.5f - 1f;
                 float target = ThreatComputerWaveformMath.Amplitude(_smoothPower) *
                     (float)(0.72 * Math.Sin(_phase) + 0.23 * Math.Sin(_phase * 2.47 + 0.3) + noise * (0.020f + _smoothCount * 0.120f));
                 int steps = Mathf.Clamp(_scrollPixelsPerFrame != null ? _scrollPixelsPerFrame.Value : 3, 1, 6);

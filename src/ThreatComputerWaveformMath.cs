@@ -34,7 +34,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // Exponential approach to the target. When elapsed equals seconds, it moves about 63%
             // of the gap. The exponent is capped at 10, which leaves at most about 0.005% of the
             // gap.
-            double a = 1d - Math.Exp(-Math.Min(10d, (double)(elapsed / seconds)));
+            double a = 1d - Math.Exp(-Math.Min(10d, elapsed / seconds));
             return previous + (target - previous) * (float)a;
         }
 
