@@ -124,8 +124,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     System.Reflection.MethodInfo? intensitySetter = hd.GetMethod("SetIntensity", new[] { typeof(float), lightUnitType });
                     if (intensitySetter != null)
                     {
-                        object lumenValue = Enum.Parse(lightUnitType, "Lumen");
-                        intensitySetter.Invoke(extraData, new object[] { lumens, lumenValue });
+                        intensitySetter.Invoke(extraData, new object[] { lumens, Enum.Parse(lightUnitType, "Lumen") });
                         value = true;
                     }
                 }
@@ -447,8 +446,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 float t = (float)i / rate;
                 // An 840 Hz tone runs 0–70 ms and a 1060 Hz tone runs 113–188 ms. They never
                 // overlap, so the peak stays at 0.24.
-                float value = 0.24f * (SoftBeep(t, 0f, 0.07f, 840f) + SoftBeep(t, spacing, 0.075f, 1060f));
-                data[i] = value;
+                data[i] = 0.24f * (SoftBeep(t, 0f, 0.07f, 840f) + SoftBeep(t, spacing, 0.075f, 1060f));
             }
             AudioClip clip = AudioClip.Create("ThreatComputer_ConfirmDoubleBeep", count, 1, rate, false);
             clip.SetData(data, 0);

@@ -836,8 +836,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 }
                 else
                 {
-                    bool pending = _state == DisplayState.PhotoPending;
-                    Texture2D status = GetStatusTexture(pending);
+                    Texture2D status = GetStatusTexture(_state == DisplayState.PhotoPending);
                     // A missing status image still marks the revision as applied below, so loading
                     // is retried only after the next state change.
                     if (status != null && SetMainTexture(status))

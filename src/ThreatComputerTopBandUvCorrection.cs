@@ -64,8 +64,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 // Smoothstep blend. For example, v = 0.76 gives a linear 0.25 and a blend of
                 // 0.156, while v = 0.80 gives 0.5.
                 blend = blend * blend * (3f - 2f * blend);
-                float height01 = Vector3.Dot(vertices[i], screenUp);
-                float physicalV = Mathf.Clamp01((height01 - minHeight) / measuredHeight);
+                float physicalV = Mathf.Clamp01((Vector3.Dot(vertices[i], screenUp) - minHeight) / measuredHeight);
                 // Only small corrections toward the vertex geometry.
                 float strength = Mathf.Clamp(physicalV - v, -MaxCorrectionV, MaxCorrectionV);
                 float target = Mathf.Clamp01(v + strength * blend);
