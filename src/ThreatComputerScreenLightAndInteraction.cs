@@ -97,16 +97,16 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // The HDRP type is looked up by reflection, so the mod still loads where that assembly
             // is absent. If the assembly-qualified lookup fails, every loaded assembly is scanned
             // by type name.
-            Type? hd = Type.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalLightData, Unity.RenderPipelines.HighDefinition.Runtime");
-            if (hd == null)
+            Type? lightDataType = Type.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalLightData, Unity.RenderPipelines.HighDefinition.Runtime");
+            if (lightDataType == null)
             {
                 foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    hd = assembly.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalLightData", false);
-                    if (hd != null) break;
+                    lightDataType = assembly.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalLightData", false);
+                    if (lightDataType != null) break;
                 }
             }
-            if (hd == null)
+            if (lightDataType == null)
             {
                 _log?.LogWarning("[ScreenGlowLight] HDRP HDAdditionalLightData not found; using Unity Light fallback.");
                 return false;
@@ -114,45 +114,45 @@ namespace ThreatDetectionComputer.PhotoPrototype
             Component? extraData = null;
             try
             {
-                extraData = lightObject.AddComponent(hd);
-                Type? lightUnitType = hd.Assembly.GetType("UnityEngine.Rendering.HighDefinition.LightUnit");
-                bool value = false;
+                extraData = lightObject.AddComponent(lightDataType);
+                Type? lightUnitType = lightDataType.Assembly.GetType("UnityEngine.Rendering.HighDefinition.LightUnit");
+                bool intensitySet = false;
                 if (lightUnitType != null && lightUnitType.IsEnum)
                 {
                     // The lumen-unit overload is tried first so the value is read as lumens. The
                     // fallbacks below pass the same number in whatever unit the component uses.
-                    System.Reflection.MethodInfo? intensitySetter = hd.GetMethod("SetIntensity", new[] { typeof(float), lightUnitType });
+                    System.Reflection.MethodInfo? intensitySetter = lightDataType.GetMethod("SetIntensity", new[] { typeof(float), lightUnitType });
                     if (intensitySetter != null)
                     {
                         intensitySetter.Invoke(extraData, new object[] { lumens, Enum.Parse(lightUnitType, "Lumen") });
-                        value = true;
+                        intensitySet = true;
                     }
                 }
 
-                if (!value)
+                if (!intensitySet)
                 {
-                    System.Reflection.MethodInfo? setter = hd.GetMethod("SetIntensity", new[] { typeof(float) });
+                    System.Reflection.MethodInfo? setter = lightDataType.GetMethod("SetIntensity", new[] { typeof(float) });
                     if (setter != null)
                     {
                         setter.Invoke(extraData, new object[] { lumens });
-                        value = true;
+                        intensitySet = true;
                     }
                     else
                     {
-                        System.Reflection.PropertyInfo? intProp = hd.GetProperty("intensity", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                        if (intProp != null && intProp.CanWrite) { intProp.SetValue(extraData, lumens); value = true; }
+                        System.Reflection.PropertyInfo? intensityProp = lightDataType.GetProperty("intensity", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                        if (intensityProp != null && intensityProp.CanWrite) { intensityProp.SetValue(extraData, lumens); intensitySet = true; }
                     }
                 }
                 // Throwing routes into the catch, which destroys the half-configured component so
                 // the Unity Light intensity set earlier stays in effect.
-                if (!value)
+                if (!intensitySet)
                     throw new MissingMethodException("HDRP light intensity setter not found");
                 Color glow = new Color(0.18f, 1f, 0.36f, 1f);
-                System.Reflection.PropertyInfo? colorProp = hd.GetProperty("color", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                System.Reflection.PropertyInfo? colorProp = lightDataType.GetProperty("color", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 if (colorProp != null && colorProp.CanWrite && colorProp.PropertyType == typeof(Color)) colorProp.SetValue(extraData, glow);
                 else
                 {
-                    System.Reflection.MethodInfo? setColor = hd.GetMethod("SetColor", new[] { typeof(Color), typeof(float) });
+                    System.Reflection.MethodInfo? setColor = lightDataType.GetMethod("SetColor", new[] { typeof(Color), typeof(float) });
                     if (setColor != null) setColor.Invoke(extraData, new object[] { glow, -1f });
                 }
                 SetOptionalFloat(extraData, "range", range);

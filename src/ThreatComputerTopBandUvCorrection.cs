@@ -66,8 +66,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 blend = blend * blend * (3f - 2f * blend);
                 float physicalV = Mathf.Clamp01((Vector3.Dot(vertices[i], screenUp) - minHeight) / measuredHeight);
                 // Only small corrections toward the vertex geometry.
-                float strength = Mathf.Clamp(physicalV - v, -MaxCorrectionV, MaxCorrectionV);
-                float target = Mathf.Clamp01(v + strength * blend);
+                float correction = Mathf.Clamp(physicalV - v, -MaxCorrectionV, MaxCorrectionV);
+                float target = Mathf.Clamp01(v + correction * blend);
                 correctedUv[i].y = target;
                 float delta = Mathf.Abs(target - v);
                 if (delta > 0.00001f) moved++;
