@@ -1,3 +1,4 @@
+#nullable enable annotations
 using System;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
