@@ -69,7 +69,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 light.bounceIntensity = 0f;
 
                 float lumens = Mathf.Clamp(_lumens?.Value ?? 8f, 0f, 40f);
-                float gain      = Mathf.Clamp(_gain?.Value ?? 2.4f, 0.25f, 4f);
+                float gain = Mathf.Clamp(_gain?.Value ?? 2.4f, 0.25f, 4f);
                 // Worked example with defaults: 8 lm × 2.4 = 19.2, halved to 9.6 effective lumens.
                 // At the limits, 40 × 4 = 160 is clamped to 75 and halved to 37.5.
                 float effectiveLumens = Mathf.Clamp(lumens * gain, 0f, 75f) * 0.5f;

@@ -53,7 +53,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // The original uv array is read throughout, so each vertex's result does not depend on
             // earlier ones.
             Vector2[] correctedUv = (Vector2[])uv.Clone();
-                float maxDelta = 0f;
+            float maxDelta = 0f;
             int moved = 0;
             for (int i = 0; i < correctedUv.Length; i++)
             {
