@@ -542,7 +542,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             // Replicas never run the local pending deadline (AdvancePendingClock returns early),
             // so only the server timestamp is kept.
             _pendingStartRealtime = 0f;
-            if (remoteState == DisplayState.Printing & newPrint && remotePrinting != null)
+            if (remoteState == DisplayState.Printing && newPrint && remotePrinting != null)
             {
                 PrepareReplicatedPrint();
             }
