@@ -1,19 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using LethalLib.Modules;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Experimental.Rendering;
-using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
 
 namespace ThreatDetectionComputer.PhotoPrototype
 {
