@@ -42,10 +42,10 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     // Example: l=0.5 with no edges gives coverage 0.54, so the output is (16, 138,
                     // 18, 255). Alpha is always 255.
                     float coverage = Mathf.Clamp01(0.1f + l * 0.88f + (horizontalEdge + verticalEdge) * 0.65f);
-                    byte green = (byte)Mathf.Clamp(Mathf.RoundToInt(4f + coverage * 22f), 0, 255);
-                    byte bright = (byte)Mathf.Clamp(Mathf.RoundToInt(12f + coverage * 233f), 0, 255);
-                    byte alpha = (byte)Mathf.Clamp(Mathf.RoundToInt(2f + coverage * 30f), 0, 255);
-                    pixels[index] = new Color32(green, bright, alpha, 255);
+                    byte red = (byte)Mathf.Clamp(Mathf.RoundToInt(4f + coverage * 22f), 0, 255);
+                    byte green = (byte)Mathf.Clamp(Mathf.RoundToInt(12f + coverage * 233f), 0, 255);
+                    byte blue = (byte)Mathf.Clamp(Mathf.RoundToInt(2f + coverage * 30f), 0, 255);
+                    pixels[index] = new Color32(red, green, blue, 255);
                 }
             }
 
