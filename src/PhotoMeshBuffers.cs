@@ -76,7 +76,7 @@ internal sealed class PhotoMeshBuffers
                 // perpendicular to the surface.
                 Matrix4x4 local2world = proxy.transform.localToWorldMatrix, normalMatrix = proxy.transform.worldToLocalMatrix.transpose;
                 Vertex[] projected = new Vertex[vertices.Length];
-                for (int i = 0; i < vertices.Length; i++) { Vector3 W = local2world.MultiplyPoint3x4(vertices[i]); projected[i].World = W; projected[i].View = world2view.MultiplyPoint3x4(W); projected[i].WorldY = W.y; projected[i].Normal = hasNormals ? normalMatrix.MultiplyVector(normals[i]).normalized : Vector3.zero; }
+                for (int i = 0; i < vertices.Length; i++) { Vector3 world = local2world.MultiplyPoint3x4(vertices[i]); projected[i].World = world; projected[i].View = world2view.MultiplyPoint3x4(world); projected[i].WorldY = world.y; projected[i].Normal = hasNormals ? normalMatrix.MultiplyVector(normals[i]).normalized : Vector3.zero; }
                 byte kind = (byte)PhotoSurfaceClassifier.Classify(original, target);
                 for (int sm = 0; sm < mesh.subMeshCount; sm++)
                 {
@@ -220,16 +220,16 @@ internal sealed class PhotoMeshBuffers
                     int ia = tris[index], ib = tris[index + 1], ic = tris[index + 2];
                     if ((uint)ia >= vertices.Length || (uint)ib >= vertices.Length || (uint)ic >= vertices.Length) continue;
                     Vertex v0 = vertices[ia], v1 = vertices[ib], v2 = vertices[ic];
-                    Vector3 tri = Vector3.Cross(v1.World - v0.World, v2.World - v0.World).normalized;
-                    if (!chunk.HasNormalData) v0.Normal = v1.Normal = v2.Normal = tri;
-                    b._currentSourceId = chunk.SourceId; b._currentFaceNormal = tri;
+                    Vector3 triNormal = Vector3.Cross(v1.World - v0.World, v2.World - v0.World).normalized;
+                    if (!chunk.HasNormalData) v0.Normal = v1.Normal = v2.Normal = triNormal;
+                    b._currentSourceId = chunk.SourceId; b._currentFaceNormal = triNormal;
                     clipped[0] = v0; clipped[1] = v1; clipped[2] = v2;
                     int count = ClipPlane(clipped, 3, scratch, snapshot.Near, true);
                     if (count < 3) continue;
                     count = ClipPlane(scratch, count, clipped, snapshot.Far, false);
                     if (count < 3) continue;
                     if (count != 3) b.ClippedTriangles++;
-                    for (int tri2 = 1; tri2 + 1 < count; tri2++) RasterTriangle(b, clipped[0], clipped[tri2], clipped[tri2 + 1], chunk.Kind, snapshot.Focal);
+                    for (int tri = 1; tri + 1 < count; tri++) RasterTriangle(b, clipped[0], clipped[tri], clipped[tri + 1], chunk.Kind, snapshot.Focal);
                     b.RasterizedTriangles++;
                 }
             }
@@ -272,30 +272,30 @@ internal sealed class PhotoMeshBuffers
     /// </summary>
     static ScreenVertex Project(Vertex v, int w, int h, float focal) { float z = v.Depth; return new ScreenVertex { X = w * .5f + (v.View.x / z) * focal, Y = h * .5f + (v.View.y / z) * focal, Z = z, Normal = v.Normal, WorldY = v.WorldY }; }
     static float Edge(float ax, float ay, float bx, float by, float px, float py) => (bx - ax) * (py - ay) - (by - ay) * (px - ax);
-    static void RasterTriangle(PhotoMeshBuffers dest, Vertex x, Vertex y, Vertex z, byte kind, float focal)
+    static void RasterTriangle(PhotoMeshBuffers dest, Vertex v0, Vertex v1, Vertex v2, byte kind, float focal)
     {
-        ScreenVertex a = Project(x, dest.Width, dest.Height, focal), c = Project(y, dest.Width, dest.Height, focal), d = Project(z, dest.Width, dest.Height, focal);
+        ScreenVertex a = Project(v0, dest.Width, dest.Height, focal), b = Project(v1, dest.Width, dest.Height, focal), c = Project(v2, dest.Width, dest.Height, focal);
         // Near-zero or NaN screen area is skipped. Both windings pass because multiplying by inv
         // normalises the sign of the weights, so there is no back-face culling.
-        float area = Edge(a.X, a.Y, c.X, c.Y, d.X, d.Y); if (Mathf.Abs(area) < 0.0001f || float.IsNaN(area)) return;
+        float area = Edge(a.X, a.Y, b.X, b.Y, c.X, c.Y); if (Mathf.Abs(area) < 0.0001f || float.IsNaN(area)) return;
         float inv = 1f / area;
-        int minX = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.X, Mathf.Min(c.X, d.X))), 0, dest.Width - 1);
-        int maxX = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.X, Mathf.Max(c.X, d.X))), 0, dest.Width - 1);
-        int minY = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.Y, Mathf.Min(c.Y, d.Y))), 0, dest.Height - 1);
-        int maxY = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.Y, Mathf.Max(c.Y, d.Y))), 0, dest.Height - 1);
-        float ia = 1f / a.Z, ic = 1f / c.Z, id = 1f / d.Z;
+        int minX = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.X, Mathf.Min(b.X, c.X))), 0, dest.Width - 1);
+        int maxX = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.X, Mathf.Max(b.X, c.X))), 0, dest.Width - 1);
+        int minY = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(a.Y, Mathf.Min(b.Y, c.Y))), 0, dest.Height - 1);
+        int maxY = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(a.Y, Mathf.Max(b.Y, c.Y))), 0, dest.Height - 1);
+        float ia = 1f / a.Z, ib = 1f / b.Z, ic = 1f / c.Z;
         for (int py = minY; py <= maxY; py++)
         {
             for (int px = minX; px <= maxX; px++)
             {
                 // Coverage is sampled at pixel centres.
                 float fx = px + .5f, fy = py + .5f;
-                float w0 = Edge(c.X, c.Y, d.X, d.Y, fx, fy) * inv, w1 = Edge(d.X, d.Y, a.X, a.Y, fx, fy) * inv, w2 = 1f - w0 - w1;
+                float w0 = Edge(b.X, b.Y, c.X, c.Y, fx, fy) * inv, w1 = Edge(c.X, c.Y, a.X, a.Y, fx, fy) * inv, w2 = 1f - w0 - w1;
                 // The small negative tolerance lets pixels on a shared edge pass for both
                 // triangles, so the depth test decides between them and no gap opens.
                 if (w0 < -.0001f || w1 < -.0001f || w2 < -.0001f) continue;
                 // A non-positive interpolated inverse depth is dropped before the division.
-                float invDepth = w0 * ia + w1 * ic + w2 * id; if (invDepth <= 0f) continue;
+                float invDepth = w0 * ia + w1 * ib + w2 * ic; if (invDepth <= 0f) continue;
                 // The nearest surface wins. The +infinity fill means the first write to a pixel
                 // always passes.
                 float depth = 1f / invDepth; int i = py * dest.Width + px; if (depth >= dest.LinearDepth[i]) continue;
@@ -303,8 +303,8 @@ internal sealed class PhotoMeshBuffers
                 // and the sum is multiplied back by the pixel depth. For example, with vertex
                 // depths 2 and 4 at an even screen split, invDepth = 0.5/2 + 0.5/4 = 0.375, so the
                 // depth is about 2.67, not 3.
-                Vector3 normal = (a.Normal * (w0 * ia) + c.Normal * (w1 * ic) + d.Normal * (w2 * id)) * depth;
-                dest.LinearDepth[i] = depth; dest.WorldNormals[i] = normal.normalized; dest.WorldHeight[i] = (a.WorldY * (w0 * ia) + c.WorldY * (w1 * ic) + d.WorldY * (w2 * id)) * depth; dest.SurfaceKinds[i] = kind; dest.SourceIds[i] = dest._currentSourceId; dest.FaceNormals[i] = dest._currentFaceNormal;
+                Vector3 normal = (a.Normal * (w0 * ia) + b.Normal * (w1 * ib) + c.Normal * (w2 * ic)) * depth;
+                dest.LinearDepth[i] = depth; dest.WorldNormals[i] = normal.normalized; dest.WorldHeight[i] = (a.WorldY * (w0 * ia) + b.WorldY * (w1 * ib) + c.WorldY * (w2 * ic)) * depth; dest.SurfaceKinds[i] = kind; dest.SourceIds[i] = dest._currentSourceId; dest.FaceNormals[i] = dest._currentFaceNormal;
             }
         }
     }
