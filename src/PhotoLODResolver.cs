@@ -56,14 +56,14 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 unit.TierIndices.Add(-1);
                 units.Add(unit);
             }
-            foreach (var grouped2 in groups)
+            foreach (var entry in groups)
             {
                 LOD[] levels;
-                try { levels = grouped2.Value.GetLODs(); }
+                try { levels = entry.Value.GetLODs(); }
                 catch (System.Exception) { continue; }
                 // The score starts at infinity and drops to the lowest member score over the
                 // complete tiers.
-                var unit = new Unit { Group = grouped2.Value, Score = float.PositiveInfinity };
+                var unit = new Unit { Group = entry.Value, Score = float.PositiveInfinity };
                 for (int tier = 0; tier < levels.Length; tier++)
                 {
                     Renderer[] renderers = levels[tier].renderers;
@@ -85,7 +85,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     {
                         // expectedMembers counts the raw renderer array, including null and
                         // repeated entries.
-                        Note(output, "LOD_TIER_INCOMPLETE group=" + grouped2.Value.name + " tier=" + tier +
+                        Note(output, "LOD_TIER_INCOMPLETE group=" + entry.Value.name + " tier=" + tier +
                             " expectedMembers=" + renderers.Length);
                         continue;
                     }
@@ -95,8 +95,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 }
                 if (unit.Choices.Count == 0)
                 {
-                    Note(output, "LOD_NO_COMPLETE_TIER group=" + grouped2.Value.name +
-                        " path=" + PhotoWorldRendererFilter.GetPath(grouped2.Value.transform));
+                    Note(output, "LOD_NO_COMPLETE_TIER group=" + entry.Value.name +
+                        " path=" + PhotoWorldRendererFilter.GetPath(entry.Value.transform));
                     output.LodUnresolvedGroups++;
                     continue;
                 }
