@@ -86,10 +86,10 @@ namespace ThreatDetectionComputer.PhotoPrototype
         private static void ComparePair(int i,int j,PhotoMeshBuffers mesh,bool[] valid,bool[] protectedPixels,float cosNormal,float depthAbsolute,float depthRelative,PhotoStructuralEdgeResult output)
         {
             if(!valid[j]||protectedPixels[j])return;
-            float di=mesh.LinearDepth[i],dj=mesh.LinearDepth[j],back=Mathf.Min(di,dj),diff=Mathf.Abs(di-dj);
+            float di=mesh.LinearDepth[i],dj=mesh.LinearDepth[j],nearer=Mathf.Min(di,dj),diff=Mathf.Abs(di-dj);
             // The threshold grows with the nearer depth. With the defaults (0.12, 0.025), the
             // threshold at depth 10 is max(0.12, 0.25) = 0.25.
-            float threshold=Mathf.Max(depthAbsolute,depthRelative*back);
+            float threshold=Mathf.Max(depthAbsolute,depthRelative*nearer);
             // Depth edges are drawn on the nearer pixel of the pair.
             int edgePixel=di<=dj?i:j;
             bool objectBoundary=mesh.SourceIds[i]!=0&&mesh.SourceIds[j]!=0&&mesh.SourceIds[i]!=mesh.SourceIds[j];
@@ -98,7 +98,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 // Offline planar filter: suppress only the depth edge between two
                 // nearly coplanar screen-neighbor receivers. Discontinuity edges
                 // against shadows/voids/monsters are never touched by this branch.
-                if(output.PlanarTestAvailable&&AreCoplanarScreenNeighbors(i,j,mesh,back)){output.SuppressedPlanarPairs++;output.SuppressedPlanar[edgePixel]=255;}
+                if(output.PlanarTestAvailable&&AreCoplanarScreenNeighbors(i,j,mesh,nearer)){output.SuppressedPlanarPairs++;output.SuppressedPlanar[edgePixel]=255;}
                 else{float ratio=Mathf.Clamp01((diff-threshold)/Mathf.Max(2.5f*threshold,.16f));byte value=ToByte255(Mathf.Lerp(.55f,1f,ratio));if(objectBoundary)value=Math.Max(value,(byte)185);output.Depth[edgePixel]=Math.Max(output.Depth[edgePixel],value);if(objectBoundary)output.ObjectReinforcedPixels++;}
             }
             // Jumps above four times the threshold stay depth-only, with no normal comparison.
