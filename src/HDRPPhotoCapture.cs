@@ -860,7 +860,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                             if (output.DeferredCpu == null)
                             {
                                 using (PhotoCaptureProfiler.Measure("FinalRadarGrade"))
-                                output.ScanVisibleFraction = PhotoRadarGrade.Apply(rawScan);
+                                output.ScanVisibleFraction = PhotoRadarGrade.Measure(rawScan);
                                 using (PhotoCaptureProfiler.Measure("FinalImagePngEncode"))
                                 output.ScanGreenPng = rawScan.EncodeToPNG();
                                 output.ScanFinalPng = output.ScanGreenPng;
@@ -1084,7 +1084,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 texture.SetPixels32(data.Pixels);
                 texture.Apply(false, false);
                 using (PhotoCaptureProfiler.Measure("FinalRadarGrade"))
-                output.ScanVisibleFraction = PhotoRadarGrade.Apply(texture);
+                output.ScanVisibleFraction = PhotoRadarGrade.Measure(texture);
                 using (PhotoCaptureProfiler.Measure("FinalImagePngEncode"))
                 output.ScanGreenPng = texture.EncodeToPNG();
                 output.ScanFinalPng = output.ScanGreenPng;
@@ -2143,7 +2143,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     if (output.DeferredCpu == null)
                     {
                         using (PhotoCaptureProfiler.Measure("FinalRadarGrade"))
-                        output.ScanVisibleFraction = PhotoRadarGrade.Apply(rawScan);
+                        output.ScanVisibleFraction = PhotoRadarGrade.Measure(rawScan);
                         using (PhotoCaptureProfiler.Measure("FinalImagePngEncode"))
                         output.ScanGreenPng = rawScan.EncodeToPNG();
                         output.ScanFinalPng = output.ScanGreenPng;
