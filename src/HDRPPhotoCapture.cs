@@ -1316,8 +1316,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             planned = CameraPlacement.TryPlan(enemy, (float)width / height, out plan, out placementFailure);
             if (!planned)
             {
-                string placementAudit = plan.PlacementAudit.ToString();
-                outcome.Finish(false, null, "camera placement: " + placementFailure, placementAudit);
+                outcome.Finish(false, null, "camera placement: " + placementFailure, plan.PlacementAudit.ToString());
                 yield break;
             }
             // Eyes rejected by an earlier call are avoided from the start. If no visible, strictly
@@ -1372,9 +1371,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
             {
                 PhotoCaptureProfiler.Event("isolation-placement-complete");
                 PhotoFrameStallMonitor.Mark("isolation-placement-only-complete");
-                var completed = output;
                 // placementFailure still holds whatever TryPlan reported on success.
-                outcome.Finish(true, completed, placementFailure, placementAuditText);
+                outcome.Finish(true, output, placementFailure, placementAuditText);
                 yield break;
             }
             GameObject cameraObject = null;
@@ -1799,7 +1797,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     output.ScanLODGroups = session.Inventory.LodGroupsFound; output.ScanLODTiers = session.Inventory.LodTiersChosen;
                     output.SceneShaderName = session.ShaderName;
                     PhotoCaptureProfiler.Event("isolation-scene-built"); PhotoFrameStallMonitor.Mark("isolation-scene-build-only-complete");
-                    var completed = output; outcome.Finish(true, completed, placementFailure, placementAuditText); yield break;
+                    outcome.Finish(true, output, placementFailure, placementAuditText); yield break;
                 }
                 if (diagnosticLegacyDeferred)
                 {
@@ -1896,8 +1894,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     {
                         PhotoCaptureProfiler.Event("isolation-scan-render-complete");
                         PhotoFrameStallMonitor.Mark("isolation-scan-render-only-complete");
-                        var completed = output;
-                        outcome.Finish(true, completed, placementFailure, placementAuditText);
+                        outcome.Finish(true, output, placementFailure, placementAuditText);
                         yield break;
                     }
                     using (PhotoCaptureProfiler.Measure("OptionalHelperComparison"))
@@ -1996,11 +1993,10 @@ namespace ThreatDetectionComputer.PhotoPrototype
                         output.DeferredCpu = null;
                         output.ScanFinalPng = null;
                         output.ScanGreenPng = null;
-                        var completed = output;
                         // Finish is called with success true even though the scan was rejected.
                         // The rejection is carried only in output.ScanFailure, and the finally
                         // block still runs after this yield break.
-                        outcome.Finish(true, completed, placementFailure, placementAuditText);
+                        outcome.Finish(true, output, placementFailure, placementAuditText);
                         yield break;
                     }
 
@@ -2011,7 +2007,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     {
                         PhotoCaptureProfiler.Event("isolation-" + isolationMode + "-complete");
                         PhotoFrameStallMonitor.Mark("isolation-" + isolationMode + "-complete");
-                        var completed = output; outcome.Finish(true, completed, placementFailure, placementAuditText); yield break;
+                        outcome.Finish(true, output, placementFailure, placementAuditText); yield break;
                     }
                     if (deferCpu && enablePerspectiveBase && !produceResearchDiagnostics &&
                         scanDiagnostics != null && string.IsNullOrEmpty(scanDiagnostics.Failure) &&

@@ -27,8 +27,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
             {
                 LODGroup group = candidate.Renderer.GetComponentInParent<LODGroup>();
                 if (group == null) continue;
-                int instanceId = group.GetInstanceID();
-                groups[instanceId] = group;
+                groups[group.GetInstanceID()] = group;
             }
             // Every renderer in any tier of a group is marked grouped, so it is never added on its
             // own. This holds even if the group ends up with no usable tier. If GetLODs throws,
