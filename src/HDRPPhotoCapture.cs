@@ -1349,9 +1349,9 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 }
                 if (!selected)
                 {
-                    string noFailure = "i36 no untried strictly validated viewpoint after zero-visible silhouette";
-                    plan.PlacementAudit.Note(noFailure);
-                    outcome.Finish(false, null, noFailure, plan.PlacementAudit.ToString());
+                    string noViewpointFailure = "i36 no untried strictly validated viewpoint after zero-visible silhouette";
+                    plan.PlacementAudit.Note(noViewpointFailure);
+                    outcome.Finish(false, null, noViewpointFailure, plan.PlacementAudit.ToString());
                     yield break;
                 }
             }
