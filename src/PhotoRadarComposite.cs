@@ -72,8 +72,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
             PhotoMeshBuffers mesh, PhotoGeometryDiagnosticResult gpu,
             int x, int y, int i, float spacing)
         {
-            if (mesh.WorldNormals[i].y < 0.68f || mesh.SurfaceKinds[i] == 1 ||
-                mesh.SurfaceKinds[i] == 2 || !ValidDepth(mesh.LinearDepth[i]))
+            if (mesh.WorldNormals[i].y < 0.68f || mesh.SurfaceKinds[i] == (byte)PhotoSurfaceKind.Wall ||
+                mesh.SurfaceKinds[i] == (byte)PhotoSurfaceKind.Ceiling || !ValidDepth(mesh.LinearDepth[i]))
                 return false;
             // Only the right and lower neighbours are compared, so each pair is tested once, and
             // the last column and row skip the side that is off the image.
