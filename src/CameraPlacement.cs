@@ -42,8 +42,8 @@ internal sealed class PhotoCameraPlan
 internal static class CameraPlacement
 {
     private const int CandidateCount = 32;
-    private const float ViewFovDegrees = 63;
-    private const float NearClip = 0.07f;
+    internal const float ViewFovDegrees = 63;
+    internal const float NearClip = 0.07f;
     private static readonly RaycastHit[] SightHits = new RaycastHit[96];
     // Map helpers are never used when fitting the camera to the enemy.
     internal const int MapRadarLayer = 14;

@@ -114,15 +114,13 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 camera.transform.rotation = Quaternion.LookRotation(plan.LookAt - plan.Position, Vector3.up);
                 camera.orthographic = false;
                 camera.rect = new Rect(0f, 0f, 1f, 1f);
-                // Field of view 63 and near plane 0.07 are repeated as literals in
-                // TrySelectUntriedReplanView and in the staged alternate check. Changing them here
-                // without changing those calls would validate eyes against a different frustum
-                // than the one rendered.
-                camera.fieldOfView = 63f;
+                // TrySelectUntriedReplanView and the staged alternate check validate eyes against
+                // this same field of view and near plane, so they match the frustum rendered.
+                camera.fieldOfView = CameraPlacement.ViewFovDegrees;
                 // The cast keeps the fraction: 1280 / 720 gives about 1.778 rather than 1. A
                 // height of zero is not valid.
                 camera.aspect = (float)width / height;
-                camera.nearClipPlane = 0.07f;
+                camera.nearClipPlane = CameraPlacement.NearClip;
                 camera.farClipPlane = 100f;
                 camera.clearFlags = CameraClearFlags.SolidColor;
                 camera.backgroundColor = new Color(0.030f, 0.040f, 0.025f, 1f);
@@ -133,9 +131,8 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 camera.allowDynamicResolution = false;
                 camera.useOcclusionCulling = false;      // do not cull monster
 
-                // Layers 14 and 22 are removed from whatever culling mask CopyFrom brought over.
-                // (1 << 14) | (1 << 22) = 0x4000 | 0x400000 = 0x404000.
-                const int internalLayerMask = (1 << 14) | (1 << 22);
+                // The map radar and scan node layers are removed from whatever culling mask CopyFrom brought over.
+                const int internalLayerMask = (1 << CameraPlacement.MapRadarLayer) | (1 << CameraPlacement.ScanNodeLayer);
                 camera.cullingMask &= ~internalLayerMask;
 
                 // The pass is created before the render target. If it fails, the method returns
@@ -1260,7 +1257,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 if (duplicate) continue;
                 if (plan.InteriorContext != null && PhotoInteriorValidator.Revalidate(
                     enemy, plan.InteriorContext, option.Floor, option.Eye, plan.LookAt,
-                    63f, aspect, 0.07f, out var reason))
+                    CameraPlacement.ViewFovDegrees, aspect, CameraPlacement.NearClip, out var reason))
                 {
                     plan.Position = option.Eye;
                     plan.CameraNavFloor = option.Floor;
@@ -1334,7 +1331,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                     if (duplicate) continue;
                     if (plan.InteriorContext != null && PhotoInteriorValidator.Revalidate(
                         enemy, plan.InteriorContext, option.Floor, option.Eye, plan.LookAt,
-                        63f, (float)width / height, 0.07f, out _))
+                        CameraPlacement.ViewFovDegrees, (float)width / height, CameraPlacement.NearClip, out _))
                     {
                         plan.Position = option.Eye;
                         plan.CameraNavFloor = option.Floor;
@@ -1409,9 +1406,9 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 camera.transform.rotation = Quaternion.LookRotation(plan.LookAt - plan.Position, Vector3.up);
                 camera.orthographic = false;
                 camera.rect = new Rect(0f, 0f, 1f, 1f);
-                camera.fieldOfView = 63f;
+                camera.fieldOfView = CameraPlacement.ViewFovDegrees;
                 camera.aspect = (float)width / height;
-                camera.nearClipPlane = 0.07f;
+                camera.nearClipPlane = CameraPlacement.NearClip;
                 camera.farClipPlane = 100f;
                 camera.clearFlags = CameraClearFlags.SolidColor;
                 camera.backgroundColor = new Color(0.030f, 0.040f, 0.025f, 1f);
@@ -1420,7 +1417,7 @@ namespace ThreatDetectionComputer.PhotoPrototype
                 camera.allowDynamicResolution = false;
                 camera.useOcclusionCulling = false;
 
-                const int internalLayerMask = (1 << 14) | (1 << 22);
+                const int internalLayerMask = (1 << CameraPlacement.MapRadarLayer) | (1 << CameraPlacement.ScanNodeLayer);
                 camera.cullingMask &= ~internalLayerMask;
 
                 // Unlike TryCapture, the monster pass and render target are not created until a
